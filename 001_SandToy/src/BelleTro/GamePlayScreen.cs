@@ -1,0 +1,16 @@
+using XUL;
+using Nuclex.UserInterface;
+
+namespace BelleTro
+{
+    /// <summary>
+    /// Only loads the in-game display layout.
+    /// </summary>
+    public class GamePlayScreen : MenuScreen
+    {
+        public GamePlayScreen()
+        {
+            Game.HandleNavigationEvent((int)Game1.NavigationEvent.Navigate, "Screens\\Display.xml");
+        }
+    }
+}

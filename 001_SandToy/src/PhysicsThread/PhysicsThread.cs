@@ -1,0 +1,9 @@
+namespace PhysicsThread
+{
+	/// <summary>
+	/// Empty class with no members; nothing here is used.
+	/// </summary>
+	class PhysicsThread
+	{
+	}
+}

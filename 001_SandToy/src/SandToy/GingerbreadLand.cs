@@ -1,0 +1,12 @@
+namespace SandToy
+{
+    public class GingerbreadLand
+    {
+
+        public GingerbreadLand()
+        {
+
+        }
+
+    }
+}
