@@ -17,7 +17,7 @@ set ParticleFloor | -1050
 
 # Particle types: id | name | colour | behaviour
 particle 0 | Nothing | 0,0,0,0 | gravity=0
-particle 1 | Flame | 255,150,40,255 | fire gravity=-0.4 drag=0.85 jitter=60 life=50 size=8
+particle 1 | Flame | 255,170,40,255 | fire gravity=-0.4 drag=0.85 jitter=60 life=50 size=10
 particle 2 | Vine | 50,160,50,255 | solid size=5
 particle 3 | Water | 70,120,255,210 | liquid drag=0.9 size=5
 particle 4 | Oil | 100,70,35,230 | liquid drag=0.88 size=5

@@ -1,5 +1,5 @@
 using System;
-using Nuclex.UserInterface;
+using SandToy;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

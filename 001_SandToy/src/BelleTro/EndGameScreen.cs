@@ -1,4 +1,4 @@
-using Nuclex.UserInterface;
+using SandToy;
 using Microsoft.Xna.Framework;
 using XUL;
 using Microsoft.Xna.Framework.GamerServices;

@@ -1,5 +1,5 @@
 using XUL;
-using Nuclex.UserInterface;
+using SandToy;
 
 namespace BelleTro
 {

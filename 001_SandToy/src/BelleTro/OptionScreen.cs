@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Nuclex.UserInterface;
+using SandToy;
 using Microsoft.Xna.Framework;
 using XUL;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Nuclex.UserInterface;
+using SandToy;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.GamerServices;

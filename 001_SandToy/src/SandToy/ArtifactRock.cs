@@ -3,7 +3,6 @@ using System.IO;
 using Microsoft.Xna.Framework;
 using PolyLibNetwork;
 using XUL;
-using XUL.Fx;
 
 namespace SandToy
 {

@@ -9,6 +9,7 @@ using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using PolyLibNetwork;
+using BelleTro;
 using Microsoft.Xna.Framework.GamerServices;
 
 using Microsoft.Xna.Framework.Storage;
@@ -23,6 +24,10 @@ namespace SandToy
 		public static string SettingFile = "settings.ini";
 
 		public delegate void Operation();
+		/// <summary>Navigation id of the BelleTro screens: shows the page named in Data.</summary>
+		public enum NavigationEvent { Navigate = (int)XULNavigationEvents.ECode.ShowPage }
+		/// <summary>Ids of the events sent to SandToyController.HandleEvent (appname "").</summary>
+		public enum SandWidgetID { DropType = 1, BrushSize, ResetButton, TestButton, HashCheckButton }
 
 		public float MusicVolume = 1.4f;
 		public float SFXVolume = 2.0f;
@@ -145,7 +150,7 @@ namespace SandToy
 			//Check Resolution
 			GraphicsDM.PreferredBackBufferWidth = 1920;
 			GraphicsDM.PreferredBackBufferHeight = 1080;
-			GraphicsDM.PreferMultiSampling = true;
+			GraphicsDM.PreferMultiSampling = false; // Xvfb (Mesa llvmpipe) offers no multisampled GL visual: context creation fails
 			GraphicsDM.ApplyChanges();
 
 
@@ -252,7 +257,7 @@ namespace SandToy
 
 
 
-		protected override void OnExiting(object sender, EventArgs args)
+		protected override void OnExiting(object sender, ExitingEventArgs args)
 		{
 			IsExiting = true;
 			base.OnExiting(sender, args);

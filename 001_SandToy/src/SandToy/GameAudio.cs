@@ -200,8 +200,8 @@ namespace SandToy
 
        public AudioRequest GetRequst(int PlayerID)
         {
-            // An id of exactly 4 passes this check and indexes past the four-entry array.
-            if (PlayerID > 4) PlayerID = 0;
+            // Ids past the four-entry array fall back to 0.
+            if (PlayerID >= 4) PlayerID = 0;
             if (Requests[PlayerID] == null)
             {
                 Requests[PlayerID] = new AudioRequest();

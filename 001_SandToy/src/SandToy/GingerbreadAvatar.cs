@@ -13,6 +13,7 @@ using FarseerPhysics.Controllers;
 using FarseerPhysics.Dynamics.Contacts;
 using FarseerPhysics.Factories;
 using XUL;
+using BelleTro;
 
 namespace SandToy
 {

@@ -227,7 +227,7 @@ namespace SandToy
                         case ArtifactSpecification.ColorTypes.Black: return Color.Black;
                         case ArtifactSpecification.ColorTypes.Rainbow:
                             var R = Game1.GetGame().Rand;
-                            return new Color((byte)R.Next(255), (byte)R.Next(255), (byte)R.Next(255), 255);
+                            return new Color((int)(byte)R.Next(255), (byte)R.Next(255), (byte)R.Next(255), 255);
                     }
                 }
             }
@@ -285,7 +285,7 @@ namespace SandToy
             {
                 Colors[i] = 0;
             }
-            foreach (var W in Holiday.SandV3.GetArtifacts().Widgets)
+            foreach (XULArtifactWidget W in Holiday.SandV3.GetArtifacts().Widgets)
             {
                 if (IsOutsideGoal(W) == false)
                 {

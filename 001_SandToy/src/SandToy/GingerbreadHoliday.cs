@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.Input;
 using PolyLibNetwork;
 using Microsoft.Xna.Framework.GamerServices;
 using XUL;
+using BelleTro;
 using System.IO;
 using Microsoft.Xna.Framework.Storage;
 using System.Threading;

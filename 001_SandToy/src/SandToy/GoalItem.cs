@@ -49,15 +49,15 @@ namespace SandToy
             }
             GPUParticles gpu = Game1.GetGame().SandV3.GPUParticles;
 
-            Vector2 Jitter = Vector2.Zero;
+            Vector2 JitterOffset = Vector2.Zero;
             float f = JitterFrame - Game1.GetGame().SandV3.FrameNumber;
             if (f > 0)
             {
                 // A sine wobble of period about 19 frames, with amplitude 0.4·f fading from 20
                 // units to 0 as f counts down.
-                Jitter = new Vector2((float)Math.Sin(f / 3) * (float)f * 0.4f, 0);
+                JitterOffset = new Vector2((float)Math.Sin(f / 3) * (float)f * 0.4f, 0);
             }
-            gpu.RenderArtifactSequence(Position + Jitter, 0, Size, Texture, c);
+            gpu.RenderArtifactSequence(Position + JitterOffset, 0, Size, Texture, c);
         }
     }
 }

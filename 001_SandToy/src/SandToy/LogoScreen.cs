@@ -5,8 +5,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
 using XUL;
-using XUL.Rendering;
-using XUL.Forms;
 using Microsoft.Xna.Framework.Net;
 
 namespace SandToy

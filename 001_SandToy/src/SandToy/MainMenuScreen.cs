@@ -4,8 +4,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
 using XUL;
-using XUL.Rendering;
-using XUL.Forms;
+using BelleTro;
 using Microsoft.Xna.Framework.Net;
 
 namespace SandToy

@@ -6,6 +6,7 @@ using FarseerPhysics.Factories;
 using FarseerPhysics.Dynamics;
 using FarseerPhysics.Dynamics.Contacts;
 using Microsoft.Xna.Framework;
+using XUL;
 
 namespace SandToy
 {
@@ -90,7 +91,7 @@ namespace SandToy
 		public Vector2 MaxCorner;
 		public World World;
 		public Body Walls;
-		int NeedsWorldStep;
+		volatile int NeedsWorldStep;
 		public bool NeedsReset = false;
 
 		Game1 Game;
@@ -186,7 +187,7 @@ namespace SandToy
 				}
 			}
 			// Each call asks the physics thread for one more world step.
-			NeedsWorldStep++;
+			Interlocked.Increment(ref NeedsWorldStep);
 		}
 
 		public void SimulationTimeStep()
@@ -197,7 +198,7 @@ namespace SandToy
 			{
 				if (NeedsWorldStep > 0)
 				{
-					NeedsWorldStep--;
+					Interlocked.Decrement(ref NeedsWorldStep);
 					// A backlog is capped at one pending step, so a slow simulation drops frames
 					// instead of catching up.
 					if (NeedsWorldStep > 1) NeedsWorldStep = 1; //at some point if the physics can't keep up, it doesn't matter

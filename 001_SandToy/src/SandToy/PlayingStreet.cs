@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using XUL;
+using BelleTro;
 using System.IO;
 using Microsoft.Xna.Framework.GamerServices;
 

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using XUL;
 using System.IO;
-using XULMath;
 using Microsoft.Xna.Framework.Graphics;
 
 namespace SandToy

@@ -1288,7 +1288,7 @@ namespace SandToy
                     // The highlight pulses grey between 182 and 238. It is cleared once drawn, so
                     // it must be set again each frame to stay on.
                     byte Color2 = (byte)(210 + (int)(Math.Cos(FrameNumber * 0.2f) * 28));
-                    DrawColor = new Color(Color2, Color2, Color2, 255);
+                    DrawColor = new Color((int)Color2, Color2, Color2, 255);
                     Artifact.Highlight = false;
                 }
 
@@ -1735,7 +1735,7 @@ namespace SandToy
             Stream GameStream;
             if (Static)
             {
-                GameStream = new FileStream(File, FileMode.Open, FileAccess.Read);
+                GameStream = TitleContainer.OpenStream(Path.Combine(Game1.GetGame().Content.RootDirectory, File));
 
             }
             else
@@ -1749,6 +1749,7 @@ namespace SandToy
 
             return GameStream;
         }
+        public static Stream OpenLoadStream(string File) { return OpenLoadStream(File, false); }
 
         /// <summary>
         /// Open a stream for saving to a storage device.
@@ -1805,6 +1806,7 @@ namespace SandToy
 
             return true;
         }
+        public override bool Load(string File) { return Load(File, false); }
 
         /// <summary>
         /// Save the Data to a File

@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Content;
 using XUL;
-using XUL.Rendering;
+using BelleTro;
 using Microsoft.Xna.Framework.Net;
 
 namespace SandToy

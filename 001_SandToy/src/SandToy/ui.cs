@@ -168,7 +168,7 @@ namespace SandToy
                 try
                 {
                     string FileName = "StaticLevels\\"+StreetNumber+".png";
-                    using (System.IO.Stream Stream = System.IO.File.OpenRead(FileName))
+                    using (System.IO.Stream Stream = TitleContainer.OpenStream(System.IO.Path.Combine(Base.Content.RootDirectory, FileName)))
                     {
                         Texture = Texture2D.FromStream(Base.GraphicsDevice, Stream); 
                     }
@@ -365,7 +365,7 @@ namespace SandToy
                 // loaded second.
                 if (FileImageName != "")
                 {
-                using (System.IO.Stream Stream = System.IO.File.OpenRead(FileImageName))
+                using (System.IO.Stream Stream = TitleContainer.OpenStream(System.IO.Path.Combine(Base.Content.RootDirectory, FileImageName)))
                 {
                     Texture = Texture2D.FromStream(Base.GraphicsDevice, Stream); 
                 }
