@@ -669,12 +669,41 @@ namespace SandToy
 
 
 
+		/// <summary>
+		/// Before a storage device is chosen the container cannot open, so the defaults stay.
+		/// </summary>
 		public bool LoadSettings(string File, bool Static)
 		{
+			try
+			{
+				Stream SettingStream = SandV3.OpenLoadStream(File, Static);
+				BinaryReader Reader = new BinaryReader(SettingStream);
+				Deserialize(Reader);
+				SettingStream.Close();
+				CloseStorageContainer();
+			}
+			catch (Exception E)
+			{
+				LastException = E.ToString();
+				return false;
+			}
 			return true;
 		}
 		public bool SaveSettings(string File)
 		{
+			try
+			{
+				Stream SettingStream = SandV3.OpenSaveStream(File);
+				BinaryWriter Writer = new BinaryWriter(SettingStream);
+				Serialize(Writer);
+				SettingStream.Close();
+				CloseStorageContainer();
+			}
+			catch (Exception E)
+			{
+				LastException = E.ToString();
+				return false;
+			}
 			return true;
 		}
 
