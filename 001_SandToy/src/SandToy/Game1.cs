@@ -420,6 +420,8 @@ namespace SandToy
 		
 		protected override void Draw(GameTime gameTime)
 		{
+			// The console discarded the back buffer each frame; DesktopGL keeps it, so what a page stops drawing stays.
+			GraphicsDevice.Clear(Color.Black);
 			this.ActiveScreen.Draw();
 
 			base.Draw(gameTime);
