@@ -56,14 +56,14 @@ reaction Acid | Metal | Nothing | 5
 reaction Water | Doom Goo | Doom Goo | 2
 
 # Artifacts: name | image | size | candy type | colour | ability | tag and parameters
-artifact Present1 | Holiday/Present1 | 130,120 | Present | Red | None | rock
-artifact Present2 | Holiday/Present2 | 130,120 | Present | Green | None | rock
-artifact Present3 | Holiday/Present3 | 130,120 | Present | Orange | None | rock
-artifact Present4 | Holiday/Present4 | 130,120 | Present | Purple | None | rock
-artifact Present5 | Holiday/Present5 | 130,120 | Present | Blue | None | rock
-artifact Present6 | Holiday/Present6 | 130,120 | Present | Yellow | None | rock
-artifact Present7 | Holiday/Present7 | 130,120 | Present | White | None | rock
-artifact Present8 | Holiday/Present8 | 130,120 | Present | Black | None | rock
+artifact Present1 | Holiday/Present1 | 130,120 | Present | Red | Open | rock
+artifact Present2 | Holiday/Present2 | 130,120 | Present | Green | Open | rock
+artifact Present3 | Holiday/Present3 | 130,120 | Present | Orange | Open | rock
+artifact Present4 | Holiday/Present4 | 130,120 | Present | Purple | Open | rock
+artifact Present5 | Holiday/Present5 | 130,120 | Present | Blue | Open | rock
+artifact Present6 | Holiday/Present6 | 130,120 | Present | Yellow | Open | rock
+artifact Present7 | Holiday/Present7 | 130,120 | Present | White | Open | rock
+artifact Present8 | Holiday/Present8 | 130,120 | Present | Black | Open | rock
 
 artifact WhiteIcingBag | Holiday/IcingBag | 90,130 | Icing | White | None | rock
 artifact GreenIcingBag | Holiday/IcingBagGreen | 90,130 | Icing | Green | None | rock
