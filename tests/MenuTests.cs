@@ -42,6 +42,7 @@ namespace Tests
 			F.Game.InitializeStorage();
 			GingerbreadHoliday Holiday = F.Game.SandV3.GingerbreadHoliday;
 			Holiday.CurrentTown = 3;
+			Holiday.LoadTown(3);
 			Holiday.SetTownName("Elfburg");
 			Holiday.Streets[0].IsCompleted = true;
 			Assert.True(Holiday.SaveTown());
@@ -51,6 +52,7 @@ namespace Tests
 			Show(Screen);
 			Assert.Equal("Elfburg", Screen.Towns[3].Name);
 			Assert.Equal(1, Screen.Towns[3].StreetsCompleted);
+			Assert.Equal("Elfburg 1/15", F.Game.XULBase.Variable["TownName"] + " " + F.Game.XULBase.Variable["CompletionPercent"]);
 
 			Environment.SetEnvironmentVariable("SANDTOY_MESSAGEBOX", "1");
 			try { F.Press(Buttons.RightShoulder); }
@@ -58,6 +60,7 @@ namespace Tests
 			Assert.False(File.Exists(SaveFile("T3.twn")) || File.Exists(SaveFile("T3_0.st")) || File.Exists(SaveFile("T3_0.png")));
 			Assert.Equal("New Town", Screen.Towns[3].Name);
 			Assert.Equal(0, Screen.Towns[3].StreetsCompleted);
+			Assert.Equal("New Town 0/15", F.Game.XULBase.Variable["TownName"] + " " + F.Game.XULBase.Variable["CompletionPercent"]);
 		}
 
 		[Fact]
@@ -65,6 +68,7 @@ namespace Tests
 		{
 			F.Game.InitializeStorage();
 			File.WriteAllBytes(SaveFile("T4.twn"), new byte[] { 0, 200 });
+			F.Game.SandV3.GingerbreadHoliday.CurrentTown = 4;
 			TownSelectScreen Screen = new TownSelectScreen();
 			Assert.Equal("New Town", Screen.Towns[4].Name);
 			Assert.True(F.Game.SandV3.GingerbreadHoliday.IsNewTown);
@@ -89,7 +93,9 @@ namespace Tests
 			float Saved = F.Game.MusicVolume;
 			F.Game.MusicVolume = 0;
 			F.Game.SFXVolume = 0;
-			Assert.True(F.Game.LoadSettings(Game1.SettingFile, false));
+			Show(new TitleScreen(""));
+			F.Press(Buttons.A);
+			Assert.True(F.Until(() => F.Game.ActiveScreen is TownSelectScreen));
 			Assert.Equal(Saved, F.Game.MusicVolume);
 			Assert.Equal(2f, F.Game.SFXVolume);
 		}

@@ -14,9 +14,11 @@ namespace Tests
 		public void LogoGivesWayToTitleOnA()
 		{
 			F.Game.ActiveScreen = new LogoScreen("");
-			F.Frames(5);
+			F.Frames(1);
+			Assert.True(F.Until(F.Game.HasControl));
 			F.Press(Buttons.A);
-			Assert.True(F.Until(() => F.Game.ActiveScreen is TitleScreen));
+			// Well before the logo's own 210 frames run out, so an ignored A fails.
+			Assert.True(F.Until(() => F.Game.ActiveScreen is TitleScreen, 100));
 		}
 	}
 }

@@ -227,30 +227,20 @@ namespace XUL
 
 		/// <summary>
 		/// Loads a screen file (path under the content root) and adds its widgets to this one.
-		/// Returns the first top-level widget, or null when there is none or loading failed
-		/// (the error goes to Base.LastExceptionString).
+		/// Returns the first top-level widget, or null when there is none.
 		/// </summary>
 		public XULWidget LoadFromXML(string File)
 		{
-			try
+			XDocument Document;
+			using (Stream Stream = TitleContainer.OpenStream(Path.Combine(Base.Content.RootDirectory, File.Replace('\\', '/'))))
+				Document = XDocument.Load(Stream);
+			XULWidget Top = null;
+			foreach (XElement Element in Document.Root.Elements())
 			{
-				XDocument Document;
-				using (Stream Stream = TitleContainer.OpenStream(Path.Combine(Base.Content.RootDirectory, File.Replace('\\', '/'))))
-					Document = XDocument.Load(Stream);
-				XULWidget Top = null;
-				foreach (XElement Element in Document.Root.Elements())
-				{
-					XULWidget W = LoadElement(Element);
-					if (Top == null) Top = W;
-				}
-				return Top;
+				XULWidget W = LoadElement(Element);
+				if (Top == null) Top = W;
 			}
-			catch (Exception e)
-			{
-				Base.LastExceptionString = e.ToString();
-				XULErrorBox.logException(e);
-				return null;
-			}
+			return Top;
 		}
 
 		XULWidget LoadElement(XElement Element)

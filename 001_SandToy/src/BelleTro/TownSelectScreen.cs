@@ -75,6 +75,8 @@ namespace BelleTro
                 NewTownInfo.LoadTown(i);
                 Towns.Add(NewTownInfo);
             }
+            // Each row loads its town into Holiday, so the cursor's town is loaded last for the line under the list.
+            LoadTown();
         }
 
         private bool LoadTown()

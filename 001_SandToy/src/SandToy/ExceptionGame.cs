@@ -21,10 +21,17 @@ namespace SandToy
 		{
 			Text = e.ToString();
 			Console.Error.WriteLine(Text);
+			// The failed game's physics thread runs until that game exits; unless it is told so, the process
+			// outlives this window.
+			if (Game1.GetGame() != null)
+				Game1.GetGame().IsExiting = true;
 			// MonoGame 3.8.3 keeps the disposed game's GL context in a static list and deletes it during this
 			// game's frames, which crashes; the old context is left alone instead.
 			((List<IntPtr>)typeof(GraphicsDevice).GetField("_disposeContexts", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-			new GraphicsDeviceManager(this);
+			GraphicsDeviceManager GraphicsDM = new GraphicsDeviceManager(this);
+			// The size Game1 draws at, so a long stack trace stays readable.
+			GraphicsDM.PreferredBackBufferWidth = 1920;
+			GraphicsDM.PreferredBackBufferHeight = 1080;
 			Content.RootDirectory = "Content";
 		}
 

@@ -555,9 +555,9 @@ namespace SandToy
 
 
             Game.SandV3.GingerbreadHoliday.XULError.String = "";
-			Game.ActiveScreen = new TownSelectScreen();
-
+			LoadSettings(SettingFile, false);
 			this.SandV3.GingerbreadHoliday.CurrentTown = 0;
+			Game.ActiveScreen = new TownSelectScreen();
 		}
 
 
@@ -671,9 +671,6 @@ namespace SandToy
 
 
 
-		/// <summary>
-		/// Before a storage device is chosen the container cannot open, so the defaults stay.
-		/// </summary>
 		public bool LoadSettings(string File, bool Static)
 		{
 			try
