@@ -16,7 +16,6 @@ namespace FarseerPhysics.Common
 	/// <summary>Polygon corners, in body units.</summary>
 	public class Vertices : List<Vector2>
 	{
-		public Vertices() { }
 		public Vertices(int capacity) : base(capacity) { }
 	}
 
@@ -35,11 +34,8 @@ namespace FarseerPhysics.Collision
 {
 	public struct AABB
 	{
-		public Vector2 LowerBound, UpperBound;
 		public AABB(Vector2 center, float width, float height)
 		{
-			LowerBound = center - new Vector2(width, height) * 0.5f;
-			UpperBound = center + new Vector2(width, height) * 0.5f;
 		}
 	}
 

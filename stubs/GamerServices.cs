@@ -153,11 +153,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 				Gamers.Add(new SignedInGamer(Tag, PlayerIndex.One));
 			SignedInGamers = new SignedInGamerCollection(Gamers);
 		}
-
-		public override string ToString()
-		{
-			return Gamertag;
-		}
 	}
 
 	public class SignedInGamer : Gamer
@@ -219,7 +214,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 	public class SignedOutEventArgs : EventArgs
 	{
 		public SignedInGamer Gamer { get; private set; }
-		public SignedOutEventArgs(SignedInGamer gamer) { Gamer = gamer; }
 	}
 }
 

@@ -54,7 +54,7 @@ namespace Microsoft.Xna.Framework.Net
 				if (G == null && P == PlayerIndex.One)
 					G = new SignedInGamer("Player 1", P);
 				if (G != null)
-					Locals.Add(new LocalNetworkGamer(this, G, (byte)Locals.Count));
+					Locals.Add(new LocalNetworkGamer(G, (byte)Locals.Count));
 			}
 			LocalGamers = new ReadOnlyCollection<LocalNetworkGamer>(Locals);
 			AllGamers = new ReadOnlyCollection<NetworkGamer>(Locals.ConvertAll(L => (NetworkGamer)L));
@@ -91,11 +91,9 @@ namespace Microsoft.Xna.Framework.Net
 	{
 		public byte Id { get; private set; }
 		public bool IsLocal { get { return true; } }
-		internal NetworkSession Session;
 
-		internal NetworkGamer(NetworkSession Session, string Gamertag, byte Id)
+		internal NetworkGamer(string Gamertag, byte Id)
 		{
-			this.Session = Session;
 			this.Gamertag = Gamertag;
 			this.Id = Id;
 		}
@@ -106,21 +104,13 @@ namespace Microsoft.Xna.Framework.Net
 		public SignedInGamer SignedInGamer { get; private set; }
 		Queue<KeyValuePair<NetworkGamer, byte[]>> Inbox = new Queue<KeyValuePair<NetworkGamer, byte[]>>();
 
-		internal LocalNetworkGamer(NetworkSession Session, SignedInGamer SignedInGamer, byte Id)
-			: base(Session, SignedInGamer.Gamertag, Id)
+		internal LocalNetworkGamer(SignedInGamer SignedInGamer, byte Id)
+			: base(SignedInGamer.Gamertag, Id)
 		{
 			this.SignedInGamer = SignedInGamer;
 		}
 
 		public bool IsDataAvailable { get { return Inbox.Count > 0; } }
-
-		/// <summary>Sends the writer's bytes to every gamer in the session, then empties the writer.</summary>
-		public void SendData(PacketWriter data, SendDataOptions options)
-		{
-			foreach (NetworkGamer G in Session.AllGamers)
-				Deliver(data, G);
-			data.Reset();
-		}
 
 		/// <summary>Sends the writer's bytes to one gamer, then empties the writer.</summary>
 		public void SendData(PacketWriter data, SendDataOptions options, NetworkGamer recipient)
