@@ -266,6 +266,18 @@ namespace FarseerPhysics.Dynamics
 			return V + World.Cross(W, r);
 		}
 
+		/// <summary>Velocity of this body at a world point.</summary>
+		public Vector2 GetLinearVelocityFromWorldPoint(Vector2 worldPoint)
+		{
+			return V + World.Cross(W, worldPoint - Position);
+		}
+
+		/// <summary>A point in this body's frame, in world space.</summary>
+		public Vector2 GetWorldPoint(Vector2 localPoint)
+		{
+			return Position + World.Rotate(localPoint, (float)Math.Cos(Rotation), (float)Math.Sin(Rotation));
+		}
+
 		internal void ResetMass()
 		{
 			InvMass = InvI = 0;

@@ -33,6 +33,34 @@ namespace Tests
 			Assert.True(F.Until(() => F.Game.ActiveScreen is TownSelectScreen));
 			Assert.Equal(PlayerIndex.One, F.Game.PrimaryPlayer);
 			Assert.True(F.Game.SandV3.GingerbreadHoliday.Street.Avatars[0].Active);
+
+			// X advances as A and Start do, read from the pad that presses it
+			F.Game.PrimaryPlayer = PlayerIndex.Three;
+			Show(new TitleScreen(""));
+			F.Press(Buttons.X);
+			Assert.True(F.Until(() => F.Game.ActiveScreen is TownSelectScreen));
+			Assert.Equal(PlayerIndex.One, F.Game.PrimaryPlayer);
+		}
+
+		class Probe : MenuScreen { public bool A { get { return NewA; } } }
+
+		[Fact]
+		public void AButtonHeldOnThePrimaryPadAsAScreenStartsIsNoNewPress()
+		{
+			F.Game.PrimaryPlayer = PlayerIndex.Two;
+			try
+			{
+				Stubs.VirtualPad.Set(1, Buttons.A, Vector2.Zero, Vector2.Zero, 0, 0);
+				F.Frames(2);
+				Probe Screen = new Probe();
+				Screen.UpdateControls();
+				Assert.False(Screen.A);
+			}
+			finally
+			{
+				Stubs.VirtualPad.Set(1, 0, Vector2.Zero, Vector2.Zero, 0, 0);
+				F.Game.PrimaryPlayer = PlayerIndex.One;
+			}
 		}
 
 		[Fact]

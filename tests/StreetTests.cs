@@ -164,6 +164,32 @@ namespace Tests
 			Assert.Null(Me.HasArtifact);
 		}
 
+		[Fact]
+		public void SnowballScoresOnceOnTwoAvatarsItHits()
+		{
+			Start(2, -450);
+			GingerbreadAvatar[] Avatars = H.Street.Avatars;
+			try
+			{
+				Avatars[1].Active = Avatars[2].Active = true;
+				Avatars[1].Position = Avatars[2].Position = new Vector3(300, -1110, 0);
+				int Points = Me.Points, Hit = Avatars[1].Points + Avatars[2].Points;
+				ParticleProperties PP = F.Game.SandV3.GPUParticles.ParticleProperties;
+				PP.NextPosition = new Vector2(300, -1110 + 370);
+				ArtifactRock Snowball = (ArtifactRock)PP.CreateArtifact("Snowball");
+				Snowball.Lastplayer = 0;
+				Snowball.Activated = 1;
+				F.Frames(3);
+				Assert.Equal(Points + 1, Me.Points);
+				Assert.Equal(Hit - 1, Avatars[1].Points + Avatars[2].Points);
+				Assert.DoesNotContain(Snowball, F.Game.SandV3.GetArtifacts().Widgets);
+			}
+			finally
+			{
+				Avatars[1].Active = Avatars[2].Active = false;
+			}
+		}
+
 		int Coals()
 		{
 			return F.Game.SandV3.GetArtifacts().Widgets.Cast<XULArtifactWidget>().Count(A => A.ArtifactSpecification.Name == "Coal");

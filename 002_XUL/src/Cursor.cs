@@ -59,8 +59,9 @@ namespace XUL
 			this.PlayerID = PlayerID;
 			this.Game = Game;
 			this.Renderer = Renderer;
-			// Seeds the previous state so the first shoulder check has something to compare to.
-			LastGamePadState = GamePad.GetState((PlayerIndex)PlayerID); 
+			// Seeds both states, which the first Update moves to the previous one, so the first
+			// shoulder check has something to compare to.
+			LastGamePadState = GamePadState = GamePad.GetState((PlayerIndex)PlayerID); 
         }
 
         protected override void LoadContent()

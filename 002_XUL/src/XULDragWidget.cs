@@ -55,10 +55,10 @@ namespace XUL
 			{
 				if (IsDragging)
 				{
-					// MousePosition is not updated here, so the offset is measured from the press
-					// point and adds up on every move event.
+					// Moves by the delta since the last move event, then MousePosition is reset.
 					w.Position += EventData.Position - MousePosition;
 					w.ContrainPositionToParent();
+					MousePosition = EventData.Position;
 				}
 			}
 			return false;

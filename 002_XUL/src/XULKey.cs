@@ -1,3 +1,5 @@
+using System;
+
 namespace XUL
 {
 	/// <summary>
@@ -17,6 +19,21 @@ namespace XUL
 				AppName = Value;
 				// "default" is replaced with the base's default app name.
 				if (AppName == "default") AppName = Base.DefaultAppName;
+				return true;
+			}
+			if (Name == "key")
+			{
+				TriggerKey = Convert.ToUInt32(Value);
+				return true;
+			}
+			if (Name == "eventid")
+			{
+				MyEvent = Convert.ToInt32(Value);
+				return true;
+			}
+			if (Name == "data")
+			{
+				Data = Value;
 				return true;
 			}
 			return base.SetParameter(Name, Value);

@@ -15,13 +15,12 @@ namespace BelleTro
     public class AvailableMapsScreen : MapSelectBase5x3
     {
         /// <summary>
-        /// PlayerProfile may be null, which leaves the grid empty. A null value still reaches the
-        /// GamerTag read below before the null check runs.
+        /// PlayerProfile may be null, which leaves the grid empty and the GamerTag null.
         /// </summary>
         public AvailableMapsScreen(PlayerProfile PlayerProfile,string Message,string BackMessage,bool ForceTutorial)
         {
             this.PlayerProfile = PlayerProfile;
-            GamerTag = PlayerProfile.GamerTag;
+            GamerTag = PlayerProfile != null ? PlayerProfile.GamerTag : null;
 
             // Load available gingerbreads
             Game.XULBase.CursorsEnabled = false;

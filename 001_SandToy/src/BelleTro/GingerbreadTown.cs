@@ -18,6 +18,8 @@ namespace BelleTro
     {
         // Instance variables
         public String TownName = "";
+        // TownName is reassigned, so its readers and writers lock this object instead.
+        public object TownNameLock = new object();
         public Vector2 AvatarMapPosition = new Vector2(400, 420);
         public Vector2 LastMapPosition = new Vector2(400, 420);
         public StreetInfo[] Streets = new StreetInfo[20];
@@ -37,7 +39,7 @@ namespace BelleTro
             byte Version = 0;
             PacketWriter.Write(Version);
 
-            lock(TownName)
+            lock(TownNameLock)
             {
                 PacketWriter.Write(TownName);
             }
@@ -71,7 +73,7 @@ namespace BelleTro
                 return (1);
             }
 
-            lock(TownName)
+            lock(TownNameLock)
             {
                 TownName = PacketReader.ReadString();
 

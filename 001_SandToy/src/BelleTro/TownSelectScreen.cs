@@ -81,7 +81,7 @@ namespace BelleTro
 
         private bool LoadTown()
         {
-            lock (Holiday.TownName)
+            lock (Holiday.TownNameLock)
             {
                 Holiday.TownName = "New Town";
             }

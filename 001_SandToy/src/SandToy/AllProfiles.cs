@@ -209,9 +209,8 @@ namespace SandToy
                 if ( A.IsConnected ) return -1;
                 if (B.IsConnected) return 1;
 
-                // Equal download counts end the comparison here, so the TotalFiles branch only
-                // decides nothing new and is reached only when the counts differ.
-                if (A.DownloadedFiles == B.DownloadedFiles) return CompareEqual(A, B);
+                // Equal download counts fall through to the TotalFiles comparison.
+                if (A.DownloadedFiles == B.DownloadedFiles && A.TotalFiles == B.TotalFiles) return CompareEqual(A, B);
                 if (A.DownloadedFiles > B.DownloadedFiles) return -1;
                 if (B.DownloadedFiles > A.DownloadedFiles) return 1;
 

@@ -218,13 +218,14 @@ namespace SandToy
             Proxy.LinearVelocity = LinearVelocity;
             Proxy.IsStatic = IsStatic;
             Proxy.UserData = this;
-            Proxy.IsAwake = true;
+            // The loaded awake state is used once; a later rebuild starts awake.
+            Proxy.IsAwake = IsAwake;
+            IsAwake = true;
 
-            // These override the arguments assigned just above. The body always starts with
-            // NextVelocity and NextAngularVelocity, and NextVelocity is then reset so a later
-            // rebuild does not reuse it.
-            Proxy.LinearVelocity = NextVelocity;
-            Proxy.AngularVelocity = NextAngularVelocity;
+            // NextVelocity and NextAngularVelocity are added to the arguments assigned just above,
+            // and NextVelocity is then reset so a later rebuild does not reuse it.
+            Proxy.LinearVelocity = LinearVelocity + NextVelocity;
+            Proxy.AngularVelocity = AngularVelocity + NextAngularVelocity;
             NextVelocity = Vector2.Zero;
             Collided = false;
 
@@ -311,11 +312,9 @@ namespace SandToy
                                             E.Hit(Position, vel);
                                             Game1.GetGame().SandV3.GingerbreadHoliday.Street.SnowballSplatter(Position);
 
-                                            // The loop keeps going after the body is removed, so
-                                            // one snowball can hit and score on more than one
-                                            // avatar in the same frame.
                                             RemoveBody();
                                             Game1.GetGame().SandV3.ArtifactsToRemove.Add(this);
+                                            return;
                                         }
                                     }
                                 }
@@ -337,6 +336,7 @@ namespace SandToy
                                         Game1.GetGame().SandV3.GingerbreadHoliday.Street.SnowballSplatter(Position);
                                         RemoveBody();
                                         Game1.GetGame().SandV3.ArtifactsToRemove.Add(this);
+                                        return;
                                     }
                                 }
                             }

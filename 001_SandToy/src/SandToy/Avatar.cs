@@ -72,6 +72,8 @@ namespace SandToy
             // back to a random one.
             if (avatarDescription.IsValid)
             {
+                // A second load can finish after the first, so its renderer is released first.
+                UnloadAvatar();
                 avatarRenderer = new AvatarRenderer(avatarDescription);
                 avatarRenderer.Projection = Base.projection;
             }

@@ -2467,7 +2467,7 @@ namespace SandToy
 
             Vector2 NewVelocity = GetCenterPosition() - BumperPosition;
             NewVelocity.Normalize();
-            // The push is 30 away from the bumper, or 50 when boosted.
+            // The push is 40 away from the bumper, or 50 when boosted.
             NewVelocity *= MultY * 10+30;
 
             Velocity = new Vector3(NewVelocity.X, NewVelocity.Y, 0);

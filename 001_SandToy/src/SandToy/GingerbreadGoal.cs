@@ -72,8 +72,8 @@ namespace SandToy
 
             GPUParticles GPUParticles = Holiday.GPUParticles;
             // Half the span of the widest row, used to center each row on Position. With 3 items
-            // in the widest row: 80 * (3 - 1.5) * 0.5 = 60, so items sit at -60, 20 and 100.
-            var width = Spacing * (Math.Max(Math.Max(TargetCandies, TargetNuts), TargetStars) - 1.5f);
+            // in the widest row: 80 * (3 - 1) * 0.5 = 80, so items sit at -80, 0 and 80.
+            var width = Spacing * (Math.Max(Math.Max(TargetCandies, TargetNuts), TargetStars) - 1f);
             width *= 0.5f;
             var C = Position;
 

@@ -565,9 +565,8 @@ namespace SandToy
             if (Screen == Screens.Map)
             {
                 // TownName is also written from the keyboard callback on another thread, so reads
-                // and writes go through this lock. The lock is on the string object, and TownName
-                // is reassigned inside it, so later callers lock a different object.
-                lock (TownName)
+                // and writes go through this lock.
+                lock (TownNameLock)
                 {
                     if (XULTownName.String != TownName)
                     {
@@ -621,7 +620,7 @@ namespace SandToy
                 if (NewY)
                 {
                     string CurrentName;
-                    lock (TownName)
+                    lock (TownNameLock)
                     {
                         CurrentName = TownName;
                     }
@@ -637,7 +636,7 @@ namespace SandToy
                                 return;
                             }
 
-                            string Name = "";
+                            string Name = null;
                             try
                             {
                                 Name = Guide.EndShowKeyboardInput(Result);
@@ -645,7 +644,7 @@ namespace SandToy
                             }
                             catch { }
                             // EndShowKeyboardInput returns null when the user cancels, and the
-                            // stored name is then left unchanged.
+                            // stored name is then left unchanged, as it is when the call throws.
                             if (Name == null)
                                 return;
                             string NonNullString = "";
@@ -657,7 +656,7 @@ namespace SandToy
                                 }
                             }
 
-                            lock (TownName)
+                            lock (TownNameLock)
                             {
                                 TownName = Left(NonNullString, 20);
                                 NeedsSave = true;
@@ -1066,16 +1065,17 @@ namespace SandToy
                 Info.Clear();
             }
 
+            Stream stream = null;
             try
             {
                 IsNewTown = false;
                 string TownFileString = GetTownFileString(TownNumber);
-                Stream stream = SandV3.OpenLoadStream(TownFileString);
+                stream = SandV3.OpenLoadStream(TownFileString);
                 BinaryReader reader = new BinaryReader(stream);
                 Deserialize(reader);
                 stream.Close();
 
-                lock (TownName)
+                lock (TownNameLock)
                 {
                     XULTownName.String = TownName;
                 }
@@ -1085,6 +1085,7 @@ namespace SandToy
             catch (Exception ex)
             {
                 Game1.GetGame().LastException = ex.ToString();
+                if (stream != null) stream.Close();
 
                 SetTownName("New Town");
                 IsNewTown = true;
@@ -1098,7 +1099,7 @@ namespace SandToy
         public void SetTownName(string NewName)
         {
 
-            lock (TownName)
+            lock (TownNameLock)
             {
                 TownName = NewName;
                 XULTownName.String = NewName;
@@ -1203,7 +1204,8 @@ namespace SandToy
             }
             catch
             {
-
+                // A recording that cannot be read is not played.
+                StopRecordingPlayback();
             }
 
         }

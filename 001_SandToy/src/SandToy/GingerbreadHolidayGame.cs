@@ -272,7 +272,7 @@ namespace SandToy
                     bool playerChanged = false;
                     if (Game.NetworkSync != null)
                         playerChanged = (Game.NetworkSync.NetworkSession != null) && LastPrimaryPlayer != PrimaryPlayer;
-                    if (GingerbreadHolidayGame.Game.NetworkSync.NetworkSession == null || playerChanged == true)
+                    if (Game.NetworkSync != null && (GingerbreadHolidayGame.Game.NetworkSync.NetworkSession == null || playerChanged == true))
                     {
                         Game.NetworkSync.Clear();
                         GingerbreadHolidayGame.Game.NetworkSync.NetworkPlayers.Clear();

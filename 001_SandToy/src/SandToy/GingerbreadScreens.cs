@@ -48,7 +48,6 @@ namespace SandToy
                 null, null, delegate {
                     var heroGame = GingerbreadHolidayGame.GetGame();
                     var prof = heroGame.PlayerProfiles.MyProfile();
-                    heroGame.GingerbreadSharing.SendNetworkMessage(prof.GamerTag + " added new gingerbread to their gallery");
 
                     var profile = GingerbreadHolidayGame.GetGame().PlayerProfiles.MyProfile();
                     if (profile != null)
@@ -73,6 +72,7 @@ namespace SandToy
                         profile.SharedLevels.Add(saveLevel);
 
                         heroGame.PlayerProfiles.SaveAllProfiles();
+                        heroGame.GingerbreadSharing.SendNetworkMessage(prof.GamerTag + " added new gingerbread to their gallery");
 
                         Game.GetGame().SandV3.GingerbreadHoliday.Street.AbortStreet();
                     }

@@ -230,10 +230,8 @@ namespace SandToy {
             if (NetworkSync.NetworkSession == null)
                 return;
 
-            // Both setups end with zero private slots on the live session; the private/public
-            // difference lies only in the PrivateSlots value handed to NetworkSync before
-            // creation.
-            NetworkSync.NetworkSession.PrivateGamerSlots = 0;
+            // The live session keeps the private slots handed to NetworkSync before creation.
+            NetworkSync.NetworkSession.PrivateGamerSlots = NetworkSync.PrivateSlots;
         }
 
         public void SetUpPublicGame() {
@@ -352,9 +350,10 @@ namespace SandToy {
 
                         TargetLevel = PP.FindDownloadLevel();
                         if (TargetLevel != null) {
-                            // A level's preview is fetched before the map itself. RequestFrame is
-                            // not reset here, so the timeout measures from the last map request.
+                            // A level's preview is fetched before the map itself; the timeout
+                            // measures from this request.
                             if (TargetLevel.PreviewDownloaded == false) {
+                                RequestFrame = NetworkFrame;
                                 RequestFile = TargetLevel;
                                 PP.ClientRequestLevel(TargetLevel.GetPreviewFileName());
                                 return;
@@ -376,7 +375,7 @@ namespace SandToy {
                         return;
 
                     PlayerProfile ActiveProfile = PlayerProfiles.FindProfile(AMS.GamerTag);
-                    if (ActiveProfile.IsConnected == false)
+                    if (ActiveProfile == null || ActiveProfile.IsConnected == false)
                         return;
                     if (ActiveProfile.IsActive == false)
                         return;
@@ -385,6 +384,7 @@ namespace SandToy {
                     if (TargetLevel == null)
                         return;
 
+                    RequestFrame = NetworkFrame;
                     RequestFile = TargetLevel;
                     ActiveProfile.ClientRequestLevel(TargetLevel.GetPreviewFileName());
 
@@ -483,7 +483,7 @@ namespace SandToy {
         void InviteAcceptedEventHandler(object sender, InviteAcceptedEventArgs e) {
             Game1 Game = Game1.GetGame();
             // The game stays locked while the session and player state are replaced, and is
-            // unlocked after ActivateInvite.
+            // unlocked after ActivateInvite, or when joining the invited session fails.
             Game.Lock();
 
             RespondingToInvite = true;
@@ -531,11 +531,16 @@ namespace SandToy {
                     InvitedBy = FakeInvitedBy;
                     NetworkSync.CreateSystemLink();
                 } else {
-                    // Join the invite session
-                    if (Game1.GetGame().NetworkSync.NetworkPlayers.Count == 0)
-                        NetworkSync.NetworkSession = NetworkSession.JoinInvited(1);
-                    else
-                        NetworkSync.NetworkSession = NetworkSession.JoinInvited(Game1.GetGame().NetworkSync.NetworkPlayers);
+                    // Join the invite session; a failed join unlocks the game before the error goes on
+                    try {
+                        if (Game1.GetGame().NetworkSync.NetworkPlayers.Count == 0)
+                            NetworkSync.NetworkSession = NetworkSession.JoinInvited(1);
+                        else
+                            NetworkSync.NetworkSession = NetworkSession.JoinInvited(Game1.GetGame().NetworkSync.NetworkPlayers);
+                    } catch {
+                        Game.Unlock();
+                        throw;
+                    }
                 }
             }
 

@@ -68,7 +68,7 @@ namespace SandToy
         /// </summary>
         public void Delete()
         {
-            XULGame.Storage.Delete(FileName);
+            XULGame.Storage.Delete(Owner.GetPath() + FileName);
             String P1 = Owner.GetPath() + FileName.Replace(".st", ".png");
             XULGame.Storage.Delete(P1);
             P1 = P1.Replace(".png", ".jpg");

@@ -27,14 +27,13 @@ namespace SandToy
     protected bool NewLeft;
     protected bool NewRight;
         /// <summary>
-        /// Seeded from pad 0 whatever PlayerID is, so the first Update compares against pad 0's
-        /// state.
+        /// Seeded from the player's own pad, so a button held at construction is no new press.
         /// </summary>
         protected GamePadState LastPad = GamePad.GetState(0);
         protected PadUtil(int PlayerID)
         {
             this.PlayerID = PlayerID;
-            
+            LastPad = GamePad.GetState((PlayerIndex)PlayerID);
         }
 
 

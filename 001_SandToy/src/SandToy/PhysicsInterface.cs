@@ -43,12 +43,12 @@ namespace SandToy
 		public BodyProxyData BodyProxyData;
 		public Body Body;
 		/// <summary>
-		/// Only records a request. The engine body is made static later, on the physics thread,
-		/// during its sync pass.
+		/// Only records a request. The engine body is made static or dynamic later, on the physics
+		/// thread, during its sync pass.
 		/// </summary>
 		public void SetStatic(bool Static)
 		{
-			BodyProxyData.IsStatic = true;
+			BodyProxyData.IsStatic = Static;
 			_SetStatic = true;
 		}
 		public float GetAngularVelocity()
@@ -152,9 +152,12 @@ namespace SandToy
 			AABB ScreenUnit = new AABB(Vector2.Zero, 2148 * 2, 2148 * 2);
 			World = new World(new Vector2(0, -90), ScreenUnit);
 
-			ToDelete.Clear();
-			NewBodies.Clear();
-			AllBodies.Clear();
+			lock (ObjectLock)
+			{
+				ToDelete.Clear();
+				NewBodies.Clear();
+				AllBodies.Clear();
+			}
 
 			//walls and the like we are dealing with live in the Sand* object.
 			//since it isn't reset, we need to run this.
@@ -220,18 +223,19 @@ namespace SandToy
 								Data.Position = Body.Body.Position;
 								Data.Rotation = Body.Body.Rotation;
 								Data.LinearVelocity = Body.Body.LinearVelocity;
+								Data.IsAwake = Body.Body.Awake;
 								// Static changes requested through the proxy are applied here,
 								// because only this thread touches engine bodies.
 								if (Body._SetStatic)
 								{
-									Body.Body.IsStatic = true;
+									Body.Body.IsStatic = Data.IsStatic;
 									Body._SetStatic = false;
 								}
 
 								FarseerPhysics.Dynamics.Body realBody = Body.Body;
 
 								if (realBody.Position.X < MinCorner.X || realBody.Position.X > MaxCorner.X ||
-										realBody.Position.Y > MinCorner.Y || realBody.Position.X < MaxCorner.Y)
+										realBody.Position.Y < MinCorner.Y || realBody.Position.Y > MaxCorner.Y)
 								{
 									// Each coordinate is clamped to its own range between
 									// MinCorner and MaxCorner.
@@ -418,7 +422,7 @@ namespace SandToy
 				limitIteration = true;
 
 			Vector2 velocityA = fixtureA.Body.GetLinearVelocityFromLocalPoint(contact.Manifold.Points[0].LocalPoint);
-			Vector2 velocityB = fixtureB.Body.GetLinearVelocityFromLocalPoint(contact.Manifold.Points[0].LocalPoint);
+			Vector2 velocityB = fixtureB.Body.GetLinearVelocityFromWorldPoint(fixtureA.Body.GetWorldPoint(contact.Manifold.Points[0].LocalPoint));
 			Vector2 relativeVelocity = (velocityA - velocityB);
 
 
@@ -479,7 +483,7 @@ namespace SandToy
 			// Sound plays only for impulses of at least 600 and intensity above 10.
 			if (highestNormalImpulse >= 600)
 			{
-				object sound = fixtureA.Body.UserData;
+				object sound = fixtureA.Body.UserData as XULArtifactWidget;
 				if (sound == null)
 					sound = fixtureB.Body.UserData;
 				if (sound != null && contact.NormalImpactIntensity > 10)

@@ -62,9 +62,9 @@ namespace SandToy
                 (CurrentKeyState.IsKeyDown(Keys.F) && HasFocus) ||
                 GamePadState.Buttons.LeftShoulder == ButtonState.Pressed)
             {
-                // Zooming out multiplies Zoom by 1.03 per frame. Once it passes CloseZoom, the
-                // particle scales are reset.
-                if (!ScaleReset)
+                // Zooming out multiplies Zoom by 1.03 per frame, and stops once Zoom reaches 8.
+                // Once it passes CloseZoom, the particle scales are reset.
+                if (!ScaleReset && GameInstance.SandV3.GPUParticles.Zoom < 8f)
                 {
                     GameInstance.SandV3.GPUParticles.Zoom *= ZoomSensitivity;
 
@@ -79,9 +79,8 @@ namespace SandToy
                 (CurrentKeyState.IsKeyDown(Keys.R) && HasFocus) ||
                 GamePadState.Buttons.RightShoulder == ButtonState.Pressed)
             {
-                // Zooming in divides Zoom by 1.03 per frame. The check stops it once Zoom reaches
-                // 8.
-                if (!ScaleReset && GameInstance.SandV3.GPUParticles.Zoom < 8f)
+                // Zooming in divides Zoom by 1.03 per frame.
+                if (!ScaleReset)
                     GameInstance.SandV3.GPUParticles.Zoom /= ZoomSensitivity;
             }
 

@@ -1440,10 +1440,16 @@ namespace SandToy
             StorageContainer Container = Game1.OpenContainer(Game1.GetGame().StorageContainerName);
 
             Stream PreviewStream = Container.OpenFile(FileName, FileMode.OpenOrCreate);
-            // The preview is written as a 256 x 256 PNG with the same name as the save but with
-            // .st replaced by .png.
-            GPUParticles.SavePreview.SaveAsPng(PreviewStream, 256, 256);
-            PreviewStream.Close();
+            try
+            {
+                // The preview is written as a 256 x 256 PNG with the same name as the save but
+                // with .st replaced by .png.
+                GPUParticles.SavePreview.SaveAsPng(PreviewStream, 256, 256);
+            }
+            finally
+            {
+                PreviewStream.Close();
+            }
 
         }
 
@@ -1780,10 +1786,10 @@ namespace SandToy
 
             Game1 Game = Game1.GetGame();
 
-
+            Stream GameStream = null;
             try
             {
-                Stream GameStream = OpenLoadStream(File, Static);
+                GameStream = OpenLoadStream(File, Static);
                 BinaryReader Reader = new BinaryReader(GameStream);
 
                 Deserialize(Reader);
@@ -1793,6 +1799,8 @@ namespace SandToy
             catch (Exception E)
             {
                 Game1.GetGame().LastException = E.ToString();
+                if (GameStream != null) GameStream.Close();
+                Game.CloseStorageContainer();
                 return false;
             }
 

@@ -47,6 +47,7 @@ namespace SandToy
                 State =GamePad.GetState((PlayerIndex) I);
 
                 NewY = State.Buttons.Y == ButtonState.Pressed && LastTitleGamePad[I].Buttons.Y != ButtonState.Pressed;
+                NewX = State.Buttons.X == ButtonState.Pressed && LastTitleGamePad[I].Buttons.X != ButtonState.Pressed;
                 NewA = State.Buttons.A == ButtonState.Pressed && LastTitleGamePad[I].Buttons.A != ButtonState.Pressed;
                 NewStart = State.Buttons.Start == ButtonState.Pressed && LastTitleGamePad[I].Buttons.Start != ButtonState.Pressed;
                 NewNext = NewA || NewX || NewStart;
