@@ -25,7 +25,7 @@ namespace BelleTro
 
             for (int i = 0; i < Count; i++)
             {
-                Game.SandV3.WorldCursor.CreateParticles(GPUParticles, Position, 14, 50, 20, true, GingerbreadAvatar.RandomColor(), 10000, Vector2.Zero);
+                Game.SandV3.WorldCursor.CreateParticles(GPUParticles, Position, Game1.Stars, 50, 20, true, GingerbreadAvatar.RandomColor(), 10000, Vector2.Zero);
             }
         }
 

@@ -437,7 +437,7 @@ namespace SandToy
                                     }
 
 
-                                    worldCursor.WorldCursor.CreateParticles(worldCursor.GPUParticles, position, 14, size, sparkles, true, GingerbreadAvatar.RandomColor(), 0.0f, Vector2.Zero);
+                                    worldCursor.WorldCursor.CreateParticles(worldCursor.GPUParticles, position, Game1.Stars, size, sparkles, true, GingerbreadAvatar.RandomColor(), 0.0f, Vector2.Zero);
                                 }
                                 break;
                         }
@@ -457,7 +457,7 @@ namespace SandToy
                             var worldCursor = g.SandV3;
                             int rnd = 15;
 
-                            worldCursor.WorldCursor.CreateParticles(worldCursor.GPUParticles, Position, 1, rnd * 1.5f, rnd, true, Color.Transparent, 0.0f, Vector2.Zero);
+                            worldCursor.WorldCursor.CreateParticles(worldCursor.GPUParticles, Position, Game1.Flame, rnd * 1.5f, rnd, true, Color.Transparent, 0.0f, Vector2.Zero);
                                 
                             
                             Activated++;
@@ -483,7 +483,7 @@ namespace SandToy
                             }
                             float tempSize = (Size.X * .54f) + 10f;
                             Vector2 randVel = new Vector2((float)Math.Cos(Rotation), (float)Math.Sin(Rotation));
-                            Game1.GetGame().SandV3.WorldCursor.CreateParticles(Game1.GetGame().SandV3.GPUParticles, Position + randVel * tempSize, 9, 10f, 3, true, color, 80.0f, randVel * 9000f);
+                            Game1.GetGame().SandV3.WorldCursor.CreateParticles(Game1.GetGame().SandV3.GPUParticles, Position + randVel * tempSize, Game1.WetIcing, 10f, 3, true, color, 80.0f, randVel * 9000f);
                             Activated++;
                             if (Activated > 60 * 40)
                             {

@@ -344,10 +344,8 @@ namespace SandToy
 		protected override void Update(GameTime gameTime)
 		{
 
-            // Under a fixed timestep the frame length is Game1.DoomGoo milliseconds (16), borrowed
-            // from the particle constant, so changing DoomGoo also changes the simulated step
-            // length.
-            this.LastUpdateGameTime = (SandV3.GingerbreadHoliday.UseFixedTimestep()) ? new GameTime(gameTime.TotalGameTime, new TimeSpan(0, 0, 0, 0, Game1.DoomGoo)) : (gameTime);
+            // Under a fixed timestep the frame length is 16 milliseconds.
+            this.LastUpdateGameTime = (SandV3.GingerbreadHoliday.UseFixedTimestep()) ? new GameTime(gameTime.TotalGameTime, new TimeSpan(0, 0, 0, 0, 16)) : (gameTime);
 
 			#region Allow the game to exit
 			if (Keyboard.GetState().IsKeyDown(Keys.Escape))

@@ -1677,12 +1677,12 @@ namespace SandToy
                 case "Confetti Box":
                 case "Ornament":
                     {
-                        Confetti(Rock.Position, 18, Color.AliceBlue);
-                        Confetti(Rock.Position, 19, Color.Blue);
-                        Confetti(Rock.Position, 18, Color.CadetBlue);
-                        Confetti(Rock.Position, 19, Color.CornflowerBlue);
-                        Confetti(Rock.Position, 18, Color.Cyan);
-                        Confetti(Rock.Position, 19, Color.White);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.AliceBlue);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.Blue);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.CadetBlue);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.CornflowerBlue);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.Cyan);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.White);
 
                         Game.Audio.PlayCue("Pop", Emitter);
 
@@ -1691,34 +1691,34 @@ namespace SandToy
                 case "Ornament2":
                 case "Ornament1":
                     {
-                        Confetti(Rock.Position, 18, Color.Crimson);
-                        Confetti(Rock.Position, 19, Color.HotPink);
-                        Confetti(Rock.Position, 18, Color.LightPink);
-                        Confetti(Rock.Position, 19, Color.Red);
-                        Confetti(Rock.Position, 18, Color.PaleVioletRed);
-                        Confetti(Rock.Position, 19, Color.PapayaWhip);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.Crimson);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.HotPink);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.LightPink);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.Red);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.PaleVioletRed);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.PapayaWhip);
                         Game.Audio.PlayCue("Pop", Emitter);
                         return true;
                     }
                 case "Ornament3":
                     {
-                        Confetti(Rock.Position, 18, Color.White);
-                        Confetti(Rock.Position, 19, Color.LightGreen);
-                        Confetti(Rock.Position, 18, Color.MintCream);
-                        Confetti(Rock.Position, 19, Color.GreenYellow);
-                        Confetti(Rock.Position, 18, Color.Gold);
-                        Confetti(Rock.Position, 19, Color.LemonChiffon);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.White);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.LightGreen);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.MintCream);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.GreenYellow);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.Gold);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.LemonChiffon);
                         Game.Audio.PlayCue("Pop", Emitter);
                         return true;
                     }
                 case "Ornament4":
                     {
-                        Confetti(Rock.Position, 18, Color.Goldenrod);
-                        Confetti(Rock.Position, 19, Color.LightGoldenrodYellow);
-                        Confetti(Rock.Position, 18, Color.LightYellow);
-                        Confetti(Rock.Position, 19, Color.Yellow);
-                        Confetti(Rock.Position, 18, Color.PeachPuff);
-                        Confetti(Rock.Position, 19, Color.White);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.Goldenrod);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.LightGoldenrodYellow);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.LightYellow);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.Yellow);
+                        Confetti(Rock.Position, Game1.Confetti1, Color.PeachPuff);
+                        Confetti(Rock.Position, Game1.Confetti2, Color.White);
 
                         Game.Audio.PlayCue("Pop", Emitter);
 
@@ -1729,7 +1729,7 @@ namespace SandToy
 
                     for (int i = 0; i < 6; i++)
                         Game.SandV3.WorldCursor.CreateParticles(
-                        Game.SandV3.GPUParticles, Rock.Position, 10, 30, 20, true, RandomColor(),
+                        Game.SandV3.GPUParticles, Rock.Position, Game1.SuperStars, 30, 20, true, RandomColor(),
                         10000f, Vector2.Zero);
                     return true;
                 default:
@@ -1912,7 +1912,7 @@ namespace SandToy
                             return;
 
                         Vector2 Position = GetCursorPosition();
-                        int Type = 13;
+                        int Type = Game1.Icing;
 
                         int TrueBrushSize = BrushSize;
 
@@ -1922,7 +1922,7 @@ namespace SandToy
 
                         if (!DrawingSolid)
                         {
-                            Type = 9;
+                            Type = Game1.WetIcing;
                             // Non-solid icing uses particle type 9 with one-eighth of the brush
                             // size.
                             TrueBrushSize /= 8;
@@ -2137,7 +2137,7 @@ namespace SandToy
                                                 Color IcingColorNew = GetIcingColor(Rock);
 
                                                 Game.SandV3.WorldCursor.CreateParticles(
-                                                GPUParticles, Rock.Position, 9, 130, 20, true, IcingColorNew,
+                                                GPUParticles, Rock.Position, Game1.WetIcing, 130, 20, true, IcingColorNew,
                                                 8000f, Vector2.Zero);
                                             }
 
@@ -2164,7 +2164,7 @@ namespace SandToy
 
                         // Create candle sparkles that sway back and forth
                         Game.SandV3.WorldCursor.CreateParticles(
-                               GPUParticles, GetCursorPosition(), 1, BrushMult * 1.5f, BrushSize, true, Color.Transparent,
+                               GPUParticles, GetCursorPosition(), Game1.Flame, BrushMult * 1.5f, BrushSize, true, Color.Transparent,
                                0f, Vector2.Zero);
 
                         Request.CueRequest[1] = true;
@@ -2177,7 +2177,7 @@ namespace SandToy
 
                         // Create candle sparkles that sway back and forth
                         Game.SandV3.WorldCursor.CreateParticles(
-                               GPUParticles, GetCursorPosition(), 17, BrushMult * 4f, BrushSize / 3, true, Color.Transparent,
+                               GPUParticles, GetCursorPosition(), Game1.Snow, BrushMult * 4f, BrushSize / 3, true, Color.Transparent,
                                0f, Vector2.Zero);
 
                         Request.CueRequest[17] = true;

@@ -344,7 +344,7 @@ namespace SandToy
                 for (int i = 0; i < Density; ++i)
                 {
                     var C = LerpColor((float)i / (float)Density, C0, C1);
-                    G.SandV3.WorldCursor.CreateParticles(GPUParticles, Position + new Vector2(0, 100), 14, 30, 1, true, C, 10000, Vector2.Zero);
+                    G.SandV3.WorldCursor.CreateParticles(GPUParticles, Position + new Vector2(0, 100), Game1.Stars, 30, 1, true, C, 10000, Vector2.Zero);
                 }
                 LastColor = C1;
             }

@@ -29,7 +29,7 @@ namespace SandToy
             Game1 Game = Game1.GetGame();
         
          Game.CloseStorageContainer();
-            Game.HandleNavigationEvent(1, @"Screens\LogoScreen.xml");
+            Game.HandleNavigationEvent((int)Game1.NavigationEvent.Navigate, @"Screens\LogoScreen.xml");
             Holiday.Screen = GingerbreadHoliday.Screens.Menu;
             Holiday.XULError.String = Error;
             

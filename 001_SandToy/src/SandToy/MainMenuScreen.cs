@@ -19,7 +19,7 @@ namespace SandToy
        
         public MainMenuScreen()
         {
-            Game.HandleNavigationEvent(1, @"Screens\MainMenu.xml");
+            Game.HandleNavigationEvent((int)Game1.NavigationEvent.Navigate, @"Screens\MainMenu.xml");
 
 
         }

@@ -29,7 +29,7 @@ namespace SandToy
         /// <summary>
         /// Seeded from the player's own pad, so a button held at construction is no new press.
         /// </summary>
-        protected GamePadState LastPad = GamePad.GetState(0);
+        protected GamePadState LastPad = GamePad.GetState(PlayerIndex.One);
         protected PadUtil(int PlayerID)
         {
             this.PlayerID = PlayerID;

@@ -774,7 +774,7 @@ namespace SandToy
     {
       for (int a = 0; a < 8; a++)
       {
-        Game.SandV3.WorldCursor.CreateParticles(GPUParticles, Position, 17, 70f, 5, true, Color.White, 10000,Vector2.Zero);
+        Game.SandV3.WorldCursor.CreateParticles(GPUParticles, Position, Game1.Snow, 70f, 5, true, Color.White, 10000,Vector2.Zero);
       }
 
     }

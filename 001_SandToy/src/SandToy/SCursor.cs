@@ -382,7 +382,7 @@ namespace SandToy
                     case 0: OnChangePosition(Reader); break;
                     // change property
                     case 1: OnChangeProperty(Reader); break;
-                    case 2: return true;
+                    case (byte)NetworkPacketID.SCURSORUPDATE: return true;
 
                     default: throw new Exception("Unknown Cursor Action");
                 }

@@ -265,7 +265,7 @@ namespace SandToy
 
             if (pDown)
             {
-                if (cursor.DropType == 22)
+                if (cursor.DropType == Game1.Delete)
                 {
                     SandToyInterface.DeleteAt(PacketWriter, CursorPosition, 5);
                     SandToyInterface.DeleteSpoutAt(PacketWriter, CursorPosition, 5);
@@ -284,7 +284,7 @@ namespace SandToy
             {
                 cursor.DropType++;
 
-                if (cursor.DropType >= 20)
+                if (cursor.DropType >= Game1.LastType)
                     cursor.DropType = 1;
 
                 cursor.UpdateString();
@@ -307,7 +307,7 @@ namespace SandToy
             {
                 cursor.DropType++;
 
-                if (cursor.DropType >= 20)
+                if (cursor.DropType >= Game1.LastType)
                     cursor.DropType = 1;
 
                 cursor.UpdateString();

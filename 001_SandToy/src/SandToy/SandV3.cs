@@ -1061,9 +1061,9 @@ namespace SandToy
         {
             switch (Value)
             {
-                case 2:
-                case 5:
-                case 7:
+                case Game1.Vine:
+                case Game1.Wax:
+                case Game1.Metal:
                 case 16: /*Wall*/
                     return true;
             }
@@ -1664,7 +1664,7 @@ namespace SandToy
                             {
                                 GPUParticles.CreateParticle(
                                     new Vector2((float)(Rand.NextDouble() * 2 - 1) * 2048, 2048 - 8),
-                                    Vector2.UnitY * -3000, 17);
+                                    Vector2.UnitY * -3000, Game1.Snow);
                             }
                         }
                         break;

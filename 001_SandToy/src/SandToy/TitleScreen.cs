@@ -22,7 +22,7 @@ namespace SandToy
             Game1 Game = Game1.GetGame();
         
          Game.CloseStorageContainer();
-            Game.HandleNavigationEvent(1, @"Screens\TitleScreen.xml");
+            Game.HandleNavigationEvent((int)Game1.NavigationEvent.Navigate, @"Screens\TitleScreen.xml");
             Holiday.Screen = GingerbreadHoliday.Screens.Menu;
             Holiday.XULError.String = Error;
             
