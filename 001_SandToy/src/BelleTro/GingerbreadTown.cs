@@ -43,8 +43,7 @@ namespace BelleTro
             {
                 PacketWriter.Write(TownName);
             }
-            Int64 t = TotalPlayTime.Ticks;
-            PacketWriter.Write(t);
+            PacketWriter.Write(TotalPlayTime.Ticks);
             NetworkSync.SerializeVector2(ref AvatarMapPosition, PacketWriter);
             // The array always has 20 slots, so the count written is 20 and every slot must be
             // non-null or Street.Serialize throws.
@@ -80,8 +79,7 @@ namespace BelleTro
             }
 
             
-            Int64 l = PacketReader.ReadInt64();
-            TotalPlayTime = TimeSpan.FromTicks(l);
+            TotalPlayTime = TimeSpan.FromTicks(PacketReader.ReadInt64());
             NetworkSync.DeserializeVector2(ref AvatarMapPosition, PacketReader);
 
             // A loaded position also becomes the last map position, so both start equal.

@@ -238,8 +238,7 @@ namespace SandToy
         {
             if (Body != null)
             {
-                Game1 myGame = Game1.GetGame();
-                myGame.SandV3.RemoveBody(Body);
+                Game1.GetGame().SandV3.RemoveBody(Body);
                 Body = null;
             }
         }

@@ -144,8 +144,7 @@ namespace SandToy
             {
                 return new Vector2(Position.X, Position.Y);
             }
-            Vector4 LocalPos = BoneVec;
-            LocalPos = GetBonePosition(Bone, LocalPos);
+            Vector4 LocalPos = GetBonePosition(Bone, BoneVec);
             // Scales model space up to scene units and adds AnimationOffset so that it lines up
             // with the placement in PrepareDraw.
             LocalPos *= 342;

@@ -266,7 +266,7 @@ namespace SandToy
 
 		protected override void LoadContent()
 		{
-			((GameComponent)XULBase).Initialize();
+			XULBase.Initialize();
 			Components.Add(XULBase);
 
 			XULBase.Cursor = Cursor[0];

@@ -61,11 +61,10 @@ namespace SandToy
         public void PlayMusic(String CueName)
         {
             if (AudioEngine == null) return;
-            String CueString = CueName;
             try
             {
                
-                Music = SoundBank.GetCue(CueString);
+                Music = SoundBank.GetCue(CueName);
                 Music.Play();
                 PlayingCues.Add(Music);
             }
@@ -291,10 +290,9 @@ namespace SandToy
 
                     }
 
-                    Cue CurrentCue = AddCues[I];
                     // A looping cue no one requests this frame is paused, not stopped, so it keeps
                     // its slot.
-                    if (LastEmitter == null && !CurrentCue.IsPaused)
+                    if (LastEmitter == null && !AddCues[I].IsPaused)
                     {
 
                         AddCues[I].Pause();

@@ -413,7 +413,7 @@ namespace SandToy
                     // DisableControl after landing.
                     FallTime -= 18;
                     if (FallTime > 0)
-                        DisableControl += ((int)((float)FallTime / 4.0f));
+                        DisableControl += ((int)(FallTime / 4.0f));
 
                     if (DisableControl > 15)
                         DisableControl = 15;
@@ -581,7 +581,6 @@ namespace SandToy
             LastRightTrigger = RightTrigger;
 
             // Unlock Z-Traveling
-            GingerbreadAvatar This = this;
             
             if (LeftLength < 0.08f)
                 ZLock = false;
@@ -602,7 +601,7 @@ namespace SandToy
 
                     currentType = Avatar.AnimationType.Idle2;
 
-                    SetPosition(AvatarSelectScreen.AvatarSelectPosition((int)This.PlayerIndex));
+                    SetPosition(AvatarSelectScreen.AvatarSelectPosition((int)this.PlayerIndex));
 
                     Game.Audio.PlayCue("WantPresent");
                     
@@ -638,7 +637,7 @@ namespace SandToy
 
                         Clear();
 
-                        SetPosition(AvatarSelectScreen.AvatarSelectPosition((int)This.PlayerIndex));
+                        SetPosition(AvatarSelectScreen.AvatarSelectPosition((int)this.PlayerIndex));
                         return;
                     }
                 }
@@ -821,13 +820,13 @@ namespace SandToy
 
             HasIcing = false;
 
-            if(This.HasArtifact != null)
+            if(this.HasArtifact != null)
             {
                 CursorProjectionClamp = true;
 
                 // The cursor setup is keyed on the held artifact's image name. Any unlisted image
                 // leaves the cursor inactive unless placing or picking.
-                switch (This.HasArtifact.ImageName)
+                switch (this.HasArtifact.ImageName)
                 {
                     case "Holiday/IcingBag":
                     case "Holiday/IcingBagGreen":
@@ -862,12 +861,12 @@ namespace SandToy
                             // The nutcracker's alternate image is built once, on first hold. The
                             // open-jaw image is cleared each frame and set again only while the
                             // trigger is pulled.
-                            if(This.HasArtifact.AltImage == null)
+                            if(this.HasArtifact.AltImage == null)
                             {
-                                Holiday.UpdateAltImage(This.HasArtifact);
+                                Holiday.UpdateAltImage(this.HasArtifact);
                             }
 
-                            This.HasArtifact.UseAlt = false;
+                            this.HasArtifact.UseAlt = false;
                             CursorBreakOffset = false;
                         }
                         break;
@@ -916,7 +915,7 @@ namespace SandToy
             CursorMove = false;
 
             // Use right thumb stick to move cursor
-            if(This.HasArtifact != null)
+            if(this.HasArtifact != null)
             {
                 if( (HasIcing && !DrawingIcing) ||
                    (!HasIcing && CursorActive))
@@ -987,7 +986,7 @@ namespace SandToy
                 Vector2 OldOffset = CursorOffset;
 
                 // Reverse cursor on x axis
-                if (This.AvatarForward.X < 0)
+                if (this.AvatarForward.X < 0)
                     CurrentTargetThumb.X = -CurrentTargetThumb.X;
 
                 // A full left trigger slows the cursor to 70%. A full right trigger halves it,
@@ -1012,10 +1011,9 @@ namespace SandToy
                 }
 
                 // If we are on the edge, we run too
-                float TMaxCursorDistance = MaxCursorDistance;
                 // When the cursor goes past the reach radius it either stays clamped (left trigger
                 // or jumping) or drags the avatar along.
-                if (CursorOffset.LengthSquared() > TMaxCursorDistance * TMaxCursorDistance)
+                if (CursorOffset.LengthSquared() > MaxCursorDistance * MaxCursorDistance)
                 {
                     // Cursor wants to leave confines of circle, push player
                     bool MoveTriggerDown = GamePadState.Triggers.Left >= 0.2f || Action == Actions.Jump;
@@ -1073,12 +1071,12 @@ namespace SandToy
                                 if (Action == Actions.Normal || Action == Actions.PlacingCandy || Action == Actions.PickCursor)
                                 {
                                     Running = true;
-                                    This.currentType = Avatar.AnimationType.Walk;
+                                    this.currentType = Avatar.AnimationType.Walk;
                                     // A drag of more than 1 walks; more than 8 runs.
                                     if (ToMove > 8)
                                     {
                                         Jog = true;
-                                        This.currentType = Avatar.AnimationType.Run;
+                                        this.currentType = Avatar.AnimationType.Run;
                                     }
                                 }
                             }
@@ -1112,7 +1110,7 @@ namespace SandToy
             {
                 bool ClampToStreet = true;
 
-                if(This.Action == Actions.Normal && NewY && Holiday.Screen == GingerbreadHoliday.Screens.GamePlay)
+                if(this.Action == Actions.Normal && NewY && Holiday.Screen == GingerbreadHoliday.Screens.GamePlay)
                 {
                     // In the tutorial, the exit opens only after the street is completed, unless
                     // elves or particles are turned off.
@@ -1126,9 +1124,9 @@ namespace SandToy
                         {
                             // Leaving keeps the avatar inside ±1930. The map marker moves 45
                             // toward the exit side and 30 up from the last map position.
-                            This.Position.X = MathHelper.Clamp(This.Position.X, -1930, 1930);
+                            this.Position.X = MathHelper.Clamp(this.Position.X, -1930, 1930);
 
-                            if (This.Position.X < 0)
+                            if (this.Position.X < 0)
                             {
                                 Holiday.AvatarMapPosition.X = Holiday.LastMapPosition.X - 45;
                             } else
@@ -1150,10 +1148,10 @@ namespace SandToy
 
                 if (ClampToStreet)
                 {
-                    if (This.Position.X < -2000 || This.Position.X > 2000)
-                        This.Velocity.X = 0;
+                    if (this.Position.X < -2000 || this.Position.X > 2000)
+                        this.Velocity.X = 0;
 
-                    This.Position.X = MathHelper.Clamp(This.Position.X, -2000, 2000);
+                    this.Position.X = MathHelper.Clamp(this.Position.X, -2000, 2000);
                 }
             }
 
@@ -1165,7 +1163,7 @@ namespace SandToy
                 StartAngle = float.NaN;
             } else
             {
-                if (This.HasArtifact != null && 
+                if (this.HasArtifact != null && 
                     (CursorActive == false || Action == Actions.PlacingCandy))
                 {
                     // Additional rotation, only allow rotation on open hand
@@ -1174,7 +1172,7 @@ namespace SandToy
                     if (float.IsNaN(StartAngle))
                         StartAngle = RightStickAngle + HasArtifact.Rotation;
 
-                    This.HasArtifact.Rotation = StartAngle - RightStickAngle;
+                    this.HasArtifact.Rotation = StartAngle - RightStickAngle;
 
                     // The stick is marked as used, so the same deflection does not also count as
                     // cursor input.
@@ -1191,7 +1189,7 @@ namespace SandToy
             if(Holiday.Screen == GingerbreadHoliday.Screens.GamePlay)
             {
                 // Cursor mode and picking cursor mode
-                if (NewY && This.HasArtifact == null && Action == Actions.Normal)
+                if (NewY && this.HasArtifact == null && Action == Actions.Normal)
                 {
                     ResetCursor();
                     Action = Actions.PickCursor;
@@ -1247,7 +1245,7 @@ namespace SandToy
 
                 // This runs after the confirm checks, so the same Y press cannot both start and
                 // end placement.
-                if (NewY && This.HasArtifact != null && Action == Actions.Normal)
+                if (NewY && this.HasArtifact != null && Action == Actions.Normal)
                 {
                     Action = Actions.PlacingCandy;
                     ResetCursor();
@@ -1266,7 +1264,7 @@ namespace SandToy
                 }
             }
 
-            if (NewB && This.HasArtifact != null)
+            if (NewB && this.HasArtifact != null)
             {
                 // Drop artifact like a shmuck
                 DropArtifact();
@@ -1285,7 +1283,7 @@ namespace SandToy
 
             // The release edge also calls ActivateArtifact with an empty hand case, because the
             // nutcracker acts on release.
-            if ((RightTrigger > 0.06f && This.HasArtifact != null) || NewRTriggerRelease)
+            if ((RightTrigger > 0.06f && this.HasArtifact != null) || NewRTriggerRelease)
             {
                 // Use artifact 
                 int Size = (byte)(RightTrigger * 10);
@@ -1306,13 +1304,13 @@ namespace SandToy
                     LeftThumbStick *= 0.4f;
 
                     // Prevent player from going off into we'll never see where
-                    if (This.AvatarForward.X >= 0 && LeftThumbStick.X < 0.01f)
+                    if (this.AvatarForward.X >= 0 && LeftThumbStick.X < 0.01f)
                     {
                         RightThumbStick.X = Math.Min(LeftThumbStick.X, RightThumbStick.X);
                         LeftThumbStick.X = 0;
                         Move = false;
                     }
-                    else if (This.AvatarForward.X <= 0 && LeftThumbStick.X > -0.01f)
+                    else if (this.AvatarForward.X <= 0 && LeftThumbStick.X > -0.01f)
                     {
                         RightThumbStick.X = Math.Max(LeftThumbStick.X, RightThumbStick.X);
                         LeftThumbStick.X = 0;
@@ -1324,7 +1322,7 @@ namespace SandToy
                 {
                     // Add movement
                     LeftThumbStick.Normalize();
-                    This.AvatarForward = new Vector3(LeftThumbStick.X, 0, -LeftThumbStick.Y);
+                    this.AvatarForward = new Vector3(LeftThumbStick.X, 0, -LeftThumbStick.Y);
                     
                     float MoveSpeed = 1.0f;
 
@@ -1348,11 +1346,11 @@ namespace SandToy
                         {
                             MoveSpeed = CurrentRunSpeed;
                             Running = true;
-                            This.currentType = Avatar.AnimationType.Walk;
+                            this.currentType = Avatar.AnimationType.Walk;
                             if (LeftLength > 0.53f)
                             {
                                 Jog = true;
-                                This.currentType = Avatar.AnimationType.Run;
+                                this.currentType = Avatar.AnimationType.Run;
                             }
                         }
                         else if (Action == Actions.Jump)
@@ -1360,8 +1358,8 @@ namespace SandToy
                             // In the air, the stick only steers toward ±80% of run speed. The
                             // added speed is the gap between the target and the current X
                             // velocity.
-                            MoveSpeed = MathHelper.Clamp(This.AvatarForward.X * 9 + This.Velocity.X, -FinalRunSpeed, FinalRunSpeed);
-                            MoveSpeed -= This.Velocity.X;
+                            MoveSpeed = MathHelper.Clamp(this.AvatarForward.X * 9 + this.Velocity.X, -FinalRunSpeed, FinalRunSpeed);
+                            MoveSpeed -= this.Velocity.X;
                             if (MoveSpeed < 0)
                                 MoveSpeed = -MoveSpeed;
                         }
@@ -1370,11 +1368,11 @@ namespace SandToy
                             LeftLength = 1;
                         MoveSpeed *= LeftLength;
 
-                        RunMovementVector.X = This.AvatarForward.X * MoveSpeed;
+                        RunMovementVector.X = this.AvatarForward.X * MoveSpeed;
                         RunMovementVector.Y = 0;
                         RunMovementVector.Z = 0;
 
-                        This.Position += RunMovementVector * Holiday.FrameTime();
+                        this.Position += RunMovementVector * Holiday.FrameTime();
 
                         // Add to velocity
                         if(Action == Actions.Jump)
@@ -1389,8 +1387,8 @@ namespace SandToy
 
                         // A rotation by 0 leaves the vector as it is; only the normalise has an
                         // effect.
-                        This.AvatarForward = Vector3.Transform(This.AvatarForward, Matrix.CreateRotationY(0));
-                        This.AvatarForward.Normalize();
+                        this.AvatarForward = Vector3.Transform(this.AvatarForward, Matrix.CreateRotationY(0));
+                        this.AvatarForward.Normalize();
                     }
                 }
             }
@@ -1405,29 +1403,29 @@ namespace SandToy
             // Flatten Z when traveling downwards 
             if (ZLock || ClampX)
             {
-                This.Position.Z = 0;
+                this.Position.Z = 0;
             }
             else
             {
-                This.Position.Z = 20;
+                this.Position.Z = 20;
             }
 
             // Lock Z when asking for purchase
             if(AskPurchase > 0)
             {
-                This.Position.Z = 20;
+                this.Position.Z = 20;
             }
 
             if (Running == false && Jog == false)
             {
-                if (This.currentType == Avatar.AnimationType.Walk || This.currentType == Avatar.AnimationType.Run)
+                if (this.currentType == Avatar.AnimationType.Walk || this.currentType == Avatar.AnimationType.Run)
                 {
                     PlayRandomIdle();
                 }
             }
 
             // Move cursor for body transforms
-            if (CursorActive && This.HasArtifact != null && Action != Actions.PlacingCandy)
+            if (CursorActive && this.HasArtifact != null && Action != Actions.PlacingCandy)
             {
                 // Held tools point from the hand toward the cursor, plus the tool's art offset.
                 Vector2 Angle = GetCursorPosition() - GetHandPosition2();
@@ -1485,11 +1483,11 @@ namespace SandToy
                         DropArtifact();
 
                     Action = Actions.CreateSnowball;
-                    This.AnimationSpeed = 2;
+                    this.AnimationSpeed = 2;
                     // The 54 frames of disabled control run the pickup animation. Its end, at
                     // DisableControl 0, creates the snowball.
                     DisableControl = 54;
-                    This.PlayAnimation(Avatar.AnimationType.PickUp);
+                    this.PlayAnimation(Avatar.AnimationType.PickUp);
                 }
             }
 
@@ -1500,15 +1498,15 @@ namespace SandToy
                     if (HasArtifact != null)
                         DropArtifact();
 
-                    This.AnimationSpeed = 1;
+                    this.AnimationSpeed = 1;
                     Action = Actions.Normal;
                     ParticleProperties PP = Holiday.SandV3.GPUParticles.ParticleProperties;
                     PP.CreateArtifact("Snowball");
                     // The new snowball is taken out of the simulation and put straight in the
                     // hand.
-                    This.HasArtifact = PP.LastCreatedArtifact;
-                    This.HasArtifact.IsHeld = true;
-                    Holiday.RemoveArtifactFromSim(This.HasArtifact);
+                    this.HasArtifact = PP.LastCreatedArtifact;
+                    this.HasArtifact.IsHeld = true;
+                    Holiday.RemoveArtifactFromSim(this.HasArtifact);
                 }
             }
 
@@ -1520,7 +1518,7 @@ namespace SandToy
                 // only for their own action.
                 bool IsSnowball = HasRock != null && HasRock.ArtifactSpecification.SpecialAbility == ArtifactSpecification.SpecialAbilities.Snowball;
 
-                if (This.HasArtifact == null)
+                if (this.HasArtifact == null)
                 {
                     // Pickup Artifact
                     ResetRTrigger = true;
@@ -1532,7 +1530,7 @@ namespace SandToy
                 } else if (NewX || IsSnowball)
                 {
                     // Artifact not null, throw or give
-                    if (This.HasArtifact != null && AvatarForward.Z > 0.6f && GiveToElf())
+                    if (this.HasArtifact != null && AvatarForward.Z > 0.6f && GiveToElf())
                     {
                         // Give artifact to elf
                         Game.Audio.PlayCue("Swipe4", Emitter);
@@ -1546,16 +1544,16 @@ namespace SandToy
                             Action = Actions.Normal;
                         }
 
-                        This.HasArtifact.SetCenterPosition(GetCandyPosition());
-                        This.HasArtifact.Stickyness = 2;
+                        this.HasArtifact.SetCenterPosition(GetCandyPosition());
+                        this.HasArtifact.Stickyness = 2;
 
                         // Facing away from the camera raises stickiness from 2 to 10.
                         if (AvatarForward.Z < -0.4f)
                         {
-                            This.HasArtifact.Stickyness = 10;
+                            this.HasArtifact.Stickyness = 10;
                         }
 
-                        ArtifactRock AR = This.HasArtifact as ArtifactRock;
+                        ArtifactRock AR = this.HasArtifact as ArtifactRock;
 
                         if (AR != null)
                         {
@@ -1567,7 +1565,7 @@ namespace SandToy
                             // The throw direction is the facing, tilted up by 0.2, or the left
                             // stick when it is pushed. Speed is 85 plus 1.2 times the avatar's
                             // velocity. A falling throw gets an extra downward push.
-                            Vector2 V = new Vector2(This.AvatarForward.X, This.AvatarForward.Y + 0.2f);
+                            Vector2 V = new Vector2(this.AvatarForward.X, this.AvatarForward.Y + 0.2f);
                             V.Normalize();
                         
                             // Run
@@ -1590,14 +1588,14 @@ namespace SandToy
                             if(AR.ArtifactSpecification.Name == "Snowball")
                             {
                                 AR.Activated = 1;
-                                This.HasArtifact.Stickyness = -2;
+                                this.HasArtifact.Stickyness = -2;
                                 Stick = false;
                             }
  
                             // Can't stick, stop
                             if (Stick)
                             {
-                                if (ShouldStick(This.HasArtifact))
+                                if (ShouldStick(this.HasArtifact))
                                 {
                                     AR.IsStatic = true;
                                     Game.Audio.PlayCue("StickCandy", Emitter);
@@ -1613,8 +1611,8 @@ namespace SandToy
                             
                         }
 
-                        Artifacts.AddChild(This.HasArtifact);
-                        This.HasArtifact = null;
+                        Artifacts.AddChild(this.HasArtifact);
+                        this.HasArtifact = null;
                     }
 
                 }
@@ -2270,8 +2268,7 @@ namespace SandToy
 
             if (Color.R < 150 && Color.G < 150 && Color.B < 15)
             {
-                int Dup = Random.Next(5);
-                switch(Dup)
+                switch(Random.Next(5))
                 {
                     case 0:
                         Color.R += 105;
@@ -2338,15 +2335,13 @@ namespace SandToy
 
         void SetJumpAction()
         {
-            GingerbreadAvatar This = this;
-
-            This.PlayAnimation(Avatar.AnimationType.Jump);
+            this.PlayAnimation(Avatar.AnimationType.Jump);
 
             // Snap animation
-            This.AnimationSpeed = 0;
+            this.AnimationSpeed = 0;
             // Jump freezes the animation at 80% and raises it 270, so the pose stays fixed in the
             // air.
-            This.SetAnimationPosition(0.8f);
+            this.SetAnimationPosition(0.8f);
 
             // Flag action
             Action = Actions.Jump;
@@ -2638,13 +2633,11 @@ namespace SandToy
       
         public void GetArtifact(Vector2 Position, bool GetStuckArtifacts)
         {
-            GingerbreadAvatar This = this;
-
             XULArtifactWidget CandyFound = null;
             float DistanceSquared = 0;
 
             // Find closest elf holding an artifact, prefer artifacts held by elves
-            if (This.AvatarForward.Z > 0.3f)
+            if (this.AvatarForward.Z > 0.3f)
             {
                 float DistanceSquared2 = 0;
                 CandyMan FoundElfHoldingArtifact = Holiday.Street.GetClosestElf(Position - new Vector2(0, 200), ref DistanceSquared2);
@@ -2747,12 +2740,11 @@ namespace SandToy
             if (HasArtifact == null)
                 return false;
 
-            GingerbreadAvatar This = this;
             XUL.XULWidget Artifacts = Game.SandV3.GetArtifacts();
 
-            This.HasArtifact.SetCenterPosition(GetCandyPosition());
+            this.HasArtifact.SetCenterPosition(GetCandyPosition());
 
-            ArtifactRock AR = This.HasArtifact as ArtifactRock;
+            ArtifactRock AR = this.HasArtifact as ArtifactRock;
 
             // Items that are not rocks are placed among the fountains, not the artifacts.
             if (AR == null)
@@ -2765,7 +2757,7 @@ namespace SandToy
                 // A dropped rock inherits the avatar's velocity with a slight downward push.
                 AR.NextVelocity = new Vector2(Velocity.X, -1.0f + Velocity.Y);
 
-                Collided = ShouldStick(This.HasArtifact);
+                Collided = ShouldStick(this.HasArtifact);
                 if (Collided)
                 {
                     AR.IsStatic = true;
@@ -2774,8 +2766,8 @@ namespace SandToy
                 }
             }
 
-            Artifacts.AddChild(This.HasArtifact);
-            This.HasArtifact = null;
+            Artifacts.AddChild(this.HasArtifact);
+            this.HasArtifact = null;
 
             return Collided;
         }

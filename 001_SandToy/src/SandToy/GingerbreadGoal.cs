@@ -64,7 +64,7 @@ namespace SandToy
             if (J > 0)
             {
                 float P = J / 3.0f;
-                float A = (float)J * 0.4f;
+                float A = J * 0.4f;
                 float X = (float)Math.Cos(P) * A;
                 float Y = (float)Math.Sin(P) * A * 0.2f;
                 Jitter = new Vector2(X, Y);

@@ -787,8 +787,7 @@ namespace SandToy
             {
                 try
                 {
-                    int val = Game.Rand.Next();
-                    RecordStream.Write(val);
+                    RecordStream.Write(Game.Rand.Next());
 
                     foreach (GingerbreadAvatar StreetAvatar in Street.Avatars)
                     {
@@ -1274,8 +1273,7 @@ namespace SandToy
             SandV3.Rand = new Random(i);
             RandPresentOrder = new Random(i);
             SandV3.GPUParticles.Rand = SandV3.Rand;
-            Game1 game = Game1.GetGame();
-            game.Rand = new Random(i);
+            Game1.GetGame().Rand = new Random(i);
         }
 
         /// <summary>

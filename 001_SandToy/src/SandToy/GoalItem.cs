@@ -55,7 +55,7 @@ namespace SandToy
             {
                 // A sine wobble of period about 19 frames, with amplitude 0.4·f fading from 20
                 // units to 0 as f counts down.
-                JitterOffset = new Vector2((float)Math.Sin(f / 3) * (float)f * 0.4f, 0);
+                JitterOffset = new Vector2((float)Math.Sin(f / 3) * f * 0.4f, 0);
             }
             gpu.RenderArtifactSequence(Position + JitterOffset, 0, Size, Texture, c);
         }

@@ -127,8 +127,7 @@ namespace SandToy
             // Action 1 is followed by a property id byte and a value byte.
             byte Action = 1;
             Writer.Write(Action);
-            byte p = (byte)PropertyType;
-            Writer.Write(p);
+            Writer.Write((byte)PropertyType);
             Writer.Write(PropertyValue);
         }
         #endregion 

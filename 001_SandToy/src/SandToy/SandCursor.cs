@@ -187,8 +187,8 @@ namespace SandToy
             
             if (Vector2.DistanceSquared(GamePadState.ThumbSticks.Right, Vector2.Zero) > 0.4f)
             {
-                float Angle = (float)Math.Atan2((float)GamePadState.ThumbSticks.Right.Y,
-                    (float)GamePadState.ThumbSticks.Right.X) + (float)Math.PI;
+                float Angle = (float)Math.Atan2(GamePadState.ThumbSticks.Right.Y,
+                    GamePadState.ThumbSticks.Right.X) + (float)Math.PI;
 
                 // 2π × 40.58451 ≈ 255, so the stick angle shifted into 0..2π maps onto a byte from
                 // 0 to 255. Pointing straight left gives Atan2 = π, plus π = 2π, which becomes
@@ -230,8 +230,6 @@ namespace SandToy
         {
             Game1 GameInstance = Game1.GetGame();
 
-            SandCursor cursor = this;
-
             if (NetworkSync == null)
                 return;
 
@@ -265,7 +263,7 @@ namespace SandToy
 
             if (pDown)
             {
-                if (cursor.DropType == Game1.Delete)
+                if (DropType == Game1.Delete)
                 {
                     SandToyInterface.DeleteAt(PacketWriter, CursorPosition, 5);
                     SandToyInterface.DeleteSpoutAt(PacketWriter, CursorPosition, 5);
@@ -282,35 +280,35 @@ namespace SandToy
             // refreshes DropName.
             if (CurrentKeyState.IsKeyDown(Keys.Tab) && !LastKeyboardState.IsKeyDown(Keys.Tab))
             {
-                cursor.DropType++;
+                DropType++;
 
-                if (cursor.DropType >= Game1.LastType)
-                    cursor.DropType = 1;
+                if (DropType >= Game1.LastType)
+                    DropType = 1;
 
-                cursor.UpdateString();
+                UpdateString();
             }
 
             // A D-pad press that also holds Up or Down does not change the drop type.
             if (LastGamePadState.DPad.Left == ButtonState.Released && GamePadState.DPad.Left == ButtonState.Pressed
                 && !(GamePadState.DPad.Up == ButtonState.Pressed || GamePadState.DPad.Down == ButtonState.Pressed))
             {
-                cursor.DropType--;
+                DropType--;
 
-                if (cursor.DropType < 1)
-                    cursor.DropType = 19;
+                if (DropType < 1)
+                    DropType = 19;
 
-                cursor.UpdateString();
+                UpdateString();
             }
 
             if (LastGamePadState.DPad.Right == ButtonState.Released && GamePadState.DPad.Right == ButtonState.Pressed
                 && !(GamePadState.DPad.Up == ButtonState.Pressed || GamePadState.DPad.Down == ButtonState.Pressed))
             {
-                cursor.DropType++;
+                DropType++;
 
-                if (cursor.DropType >= Game1.LastType)
-                    cursor.DropType = 1;
+                if (DropType >= Game1.LastType)
+                    DropType = 1;
 
-                cursor.UpdateString();
+                UpdateString();
             }
         }
 

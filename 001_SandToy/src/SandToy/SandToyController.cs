@@ -53,9 +53,7 @@ namespace SandToy
             if (Id == (int)Game1.SandWidgetID.BrushSize)
             {
                 Game.Cursor[0].BrushSize = Value;
-                var c = Game.Cursor[0];
-                c.BrushSize = Value;
-                c.UpdateString();
+                Game.Cursor[0].UpdateString();
             }
 
             switch (Id)

@@ -66,8 +66,7 @@ namespace SandToy
                     {
                         while (Reader.Position < Reader.Length)
                         {
-                            byte b = Reader.ReadByte();
-                            Writer.Write(b);
+                            Writer.Write(Reader.ReadByte());
                         }
                         NetworkSync.SendClientsPacket(Writer);
                         // Flush here resets the writer for the next packet. This assumes
@@ -80,8 +79,7 @@ namespace SandToy
 
         static public void CreateParticle(BinaryWriter Writer, byte PlayerID, Vector2 Position, int Type)
         {
-            byte op = GC_NewParticle;
-            Writer.Write(op);
+            Writer.Write(GC_NewParticle);
             Writer.Write(PlayerID);
             Writer.Write(Type);
             NetworkSync.SerializeVector2(ref Position, Writer);
@@ -89,43 +87,37 @@ namespace SandToy
 
         static public void TogglePause(BinaryWriter Writer)
         {
-            byte op = GC_TogglePause;
-            Writer.Write(op);
+            Writer.Write(GC_TogglePause);
         }
 
         static public void CursorAction(BinaryWriter Writer)
         {
-            byte op = GC_CursorAction;
-            Writer.Write(op);
+            Writer.Write(GC_CursorAction);
         }
 
         static public void Clear(BinaryWriter Writer, byte Type)
         {
-            byte op = GC_Clear;
-            Writer.Write(op);
+            Writer.Write(GC_Clear);
             Writer.Write(Type);
         }
 
         static public void DeleteAt(BinaryWriter Writer, Vector2 Position, float Radius)
         {
-            byte op = GC_DeleteAt;
-            Writer.Write(op);
+            Writer.Write(GC_DeleteAt);
             NetworkSync.SerializeVector2(ref Position, Writer);
             Writer.Write(Radius);
         }
 
         static public void DeleteSpoutAt(BinaryWriter Writer, Vector2 Position, float Radius)
         {
-            byte op = GC_DeleteSpoutAt;
-            Writer.Write(op);
+            Writer.Write(GC_DeleteSpoutAt);
             NetworkSync.SerializeVector2(ref Position, Writer);
             Writer.Write(Radius);
         }
 
         static public void NewSpout(BinaryWriter Writer, Vector2 Position, int Type, int Size)
         {
-            byte op = GC_NewSpout;
-            Writer.Write(op);
+            Writer.Write(GC_NewSpout);
             NetworkSync.SerializeVector2(ref Position, Writer);
             Writer.Write(Type);
             Writer.Write(Size);
@@ -133,8 +125,7 @@ namespace SandToy
 
         static public void NextFrame(BinaryWriter Writer)
         {
-            byte op = GC_NextFrame;
-            Writer.Write(op);
+            Writer.Write(GC_NextFrame);
         }
 
         /// <summary>
@@ -142,8 +133,7 @@ namespace SandToy
         /// </summary>
         static public void SaveLoad(BinaryWriter Writer, byte IsSaving)
         {
-            byte op = GC_SaveLoad;
-            Writer.Write(op);
+            Writer.Write(GC_SaveLoad);
             const byte temp = 1;
             Writer.Write(IsSaving);
             Writer.Write(temp);
@@ -151,15 +141,13 @@ namespace SandToy
 
         static public void RequestHash(BinaryWriter Writer, byte Type)
         {
-            byte op = GC_HashCheck;
-            Writer.Write(op);
+            Writer.Write(GC_HashCheck);
             Writer.Write(Type);
         }
 
         static public void SendHashValue(BinaryWriter Writer, UInt32 HashValue)
         {
-            byte op = GC_HashValue;
-            Writer.Write(op);
+            Writer.Write(GC_HashValue);
             Writer.Write(HashValue);
         }
 

@@ -278,7 +278,6 @@ namespace SandToy
 
         private void SetReactions()
         {
-            GPUParticles GPUParticles = this.GPUParticles;
             GPUParticles.ParticleProperties.InitializeReactions();
             GPUParticles.SetReactions();
         }
@@ -1766,8 +1765,7 @@ namespace SandToy
         {
             StorageContainer Container = Game1.OpenContainer(Game1.GetGame().StorageContainerName);
 
-            Stream GameStream = Container.OpenFile(File, FileMode.Create);
-            return GameStream;
+            return Container.OpenFile(File, FileMode.Create);
         }
 
 

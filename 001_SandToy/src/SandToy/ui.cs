@@ -105,7 +105,7 @@ namespace SandToy
                     Renderer.Rectangle.Y -= Center.Y;
 
                     // Flattens the shadow to 70% of the tile height. For example, 100 becomes 70.
-                    Renderer.Rectangle.Height = (int)((float)Renderer.Rectangle.Height*0.7f);
+                    Renderer.Rectangle.Height = (int)(Renderer.Rectangle.Height*0.7f);
 
                     Matrix ShearMatrix = Matrix.Identity;
                     // M21 adds 0.8 times y to x. A point 50 pixels below the centre shifts 40
