@@ -86,12 +86,12 @@ namespace BelleTro
                 Holiday.TownName = "New Town";
             }
 
-            bool b = TownInfo.LoadTown(Holiday.CurrentTown);
+            bool Loaded = TownInfo.LoadTown(Holiday.CurrentTown);
 
             // Shows completed streets out of 15, e.g. 7 completed gives "7/15".
             XULCompletionPercent.String =  TownInfo.StreetsCompleted  +  "/15";
             
-            return b;
+            return Loaded;
         }
 
         public Viewport Viewport;

@@ -135,10 +135,9 @@ namespace SandToy
 
             float angVel = PacketReader.ReadSingle();
 
-            Vector2 pos = new Vector2();
-            // The vector written here is the linear velocity from Serialize, even though the local
-            // is named pos. It is passed to AddBody as the linear velocity.
-            NetworkSync.DeserializeVector2(ref pos, PacketReader);
+            Vector2 linVel = new Vector2();
+            // The vector written here is the linear velocity from Serialize.
+            NetworkSync.DeserializeVector2(ref linVel, PacketReader);
             IsAwake = true;
             if (Game1.GetGame().LoadFileVersion >= 1)
             {
@@ -153,7 +152,7 @@ namespace SandToy
             // The base fields follow this class's fields in the stream, so they must be read
             // before the body is built from Position and Size.
             base.Deserialize(PacketReader);
-            AddBody(angVel, pos);
+            AddBody(angVel, linVel);
             return 1;
         }
 
@@ -423,7 +422,7 @@ namespace SandToy
                                     if (sparkles > 8)
                                         sparkles = 8;
 
-                                    var worldCursor = Game1.GetGame().SandV3;
+                                    var sandV3 = Game1.GetGame().SandV3;
                                     Vector2 position = Position;
                                     float size = 28f;
                                     if (Size.X > 120)
@@ -436,7 +435,7 @@ namespace SandToy
                                     }
 
 
-                                    worldCursor.WorldCursor.CreateParticles(worldCursor.GPUParticles, position, Game1.Stars, size, sparkles, true, GingerbreadAvatar.RandomColor(), 0.0f, Vector2.Zero);
+                                    sandV3.WorldCursor.CreateParticles(sandV3.GPUParticles, position, Game1.Stars, size, sparkles, true, GingerbreadAvatar.RandomColor(), 0.0f, Vector2.Zero);
                                 }
                                 break;
                         }
@@ -453,10 +452,10 @@ namespace SandToy
                             Game1 g = Game1.GetGame();
                             g.Audio.FlamesOn = true;
 
-                            var worldCursor = g.SandV3;
+                            var sandV3 = g.SandV3;
                             int rnd = 15;
 
-                            worldCursor.WorldCursor.CreateParticles(worldCursor.GPUParticles, Position, Game1.Flame, rnd * 1.5f, rnd, true, Color.Transparent, 0.0f, Vector2.Zero);
+                            sandV3.WorldCursor.CreateParticles(sandV3.GPUParticles, Position, Game1.Flame, rnd * 1.5f, rnd, true, Color.Transparent, 0.0f, Vector2.Zero);
                                 
                             
                             Activated++;

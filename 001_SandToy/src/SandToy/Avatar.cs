@@ -170,8 +170,8 @@ namespace SandToy
         int LastFrame;
         public void PrepareDraw(Microsoft.Xna.Framework.GameTime gameTime)
         {
-            GPUParticles game = Game1.GetGame().SandV3.GPUParticles;
-            Viewport gv = game.GraphicsDevice.Viewport;
+            GPUParticles GPUParticles = Game1.GetGame().SandV3.GPUParticles;
+            Viewport gv = GPUParticles.GraphicsDevice.Viewport;
             float t = gv.AspectRatio;
             if (avatarRenderer != null)
                 avatarRenderer.Projection = Matrix.CreateOrthographic(Game1.GetGame().SandV3.GPUParticles.GraphicsDevice.Viewport.AspectRatio, 1, -1000, 1000); ;
@@ -212,7 +212,7 @@ namespace SandToy
                 avatarRenderer.View = Base.view;
                 // The avatar is placed relative to the scroll, with Y flipped because screen Y
                 // grows downward while world Y grows upward.
-                Vector3 AvatarPosition = new Vector3(game.Scroll.X, game.Scroll.Y,0) - Position - AnimationOffset;
+                Vector3 AvatarPosition = new Vector3(GPUParticles.Scroll.X, GPUParticles.Scroll.Y,0) - Position - AnimationOffset;
                 AvatarPosition.Y *= -1;
                 AvatarPosition /= 4098.0f;
                 Matrix World = Matrix.Identity;
@@ -224,7 +224,7 @@ namespace SandToy
                 // Scaling by 1/Zoom comes after the translation so the figure shrinks and moves
                 // together with the zoomed scene.
                 World = Matrix.CreateScale(0.10f * 0.85f) * World * 
-                        Matrix.CreateTranslation(AvatarPosition) * Matrix.CreateScale(1/game.Zoom);
+                        Matrix.CreateTranslation(AvatarPosition) * Matrix.CreateScale(1/GPUParticles.Zoom);
                 avatarRenderer.World = World; 
             }
 

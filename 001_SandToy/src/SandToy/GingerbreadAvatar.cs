@@ -245,14 +245,14 @@ namespace SandToy
                 }
             }
 
-            byte ShadowAlpha = 150;
+            byte StarAlpha = 150;
 
             if(HasStar)
             {
                 // The star is drawn above the avatar's head using the scaled avatar height.
                 Holiday.SandV3.GPUParticles.RenderArtifact(
                     new Vector2(Position.X, Position.Y + (GetHeight() * 370) + 30), 0, false, Vector2.One * 80, Holiday.StarTexture,
-                    new Color(ShadowAlpha, ShadowAlpha, ShadowAlpha, ShadowAlpha));
+                    new Color(StarAlpha, StarAlpha, StarAlpha, StarAlpha));
             }
         }
 
@@ -811,7 +811,7 @@ namespace SandToy
                 IcingSize--;
          
             // Offset space for cursor
-            float CursorOffsetCount = 0.0f;
+            float RotationOffset = 0.0f;
             // Defaults for a free hand. Each held tool below overrides cursor speed, reach and
             // rotation offset.
             float CursorSpeed = 8.0f;
@@ -855,7 +855,7 @@ namespace SandToy
                             CursorActive = true;
                             // Tools drawn pointing up get a -π/2 offset, so their rotation toward
                             // the cursor lines up with the art.
-                            CursorOffsetCount = -(float)Math.PI / 2.0f;
+                            RotationOffset = -(float)Math.PI / 2.0f;
                             MaxCursorDistance = 580;
 
                             // The nutcracker's alternate image is built once, on first hold. The
@@ -881,7 +881,7 @@ namespace SandToy
                         {
                             CursorSpeed = 24;
                             CursorActive = true;
-                            CursorOffsetCount = -(float)Math.PI / 2.0f;
+                            RotationOffset = -(float)Math.PI / 2.0f;
                             MaxCursorDistance = 580;
                         }
                         break;
@@ -906,9 +906,9 @@ namespace SandToy
                 CursorFromLeftStick = true;
             }
 
-            // ClampX is true unless the left stick is pushed down past -0.5; downward input lets Z
+            // ClampZ is true unless the left stick is pushed down past -0.5; downward input lets Z
             // stay at 20.
-            bool ClampX = LeftThumbStick.Y > -1 * 0.5f;
+            bool ClampZ = LeftThumbStick.Y > -1 * 0.5f;
             float TargetLength = RightLength;
             Vector2 CurrentTargetThumb = RightThumbStick;
 
@@ -1114,11 +1114,11 @@ namespace SandToy
                 {
                     // In the tutorial, the exit opens only after the street is completed, unless
                     // elves or particles are turned off.
-                    bool CanGoLeftExit = (Holiday.IsTutorial() == false ||
+                    bool CanExit = (Holiday.IsTutorial() == false ||
                         Holiday.Street.WasCompleted() || !GPUParticles.ParticleProperties.ElvesEnabled ||
                         GPUParticles.ParticleProperties.SaveStatic_NoParticles);
 
-                    if (CanGoLeftExit)
+                    if (CanExit)
                     {
                         if (NearLeftExit() || NearRightExit())
                         {
@@ -1401,7 +1401,7 @@ namespace SandToy
             }
             
             // Flatten Z when traveling downwards 
-            if (ZLock || ClampX)
+            if (ZLock || ClampZ)
             {
                 this.Position.Z = 0;
             }
@@ -1429,7 +1429,7 @@ namespace SandToy
             {
                 // Held tools point from the hand toward the cursor, plus the tool's art offset.
                 Vector2 Angle = GetCursorPosition() - GetHandPosition2();
-                HasArtifact.Rotation = (float)Math.Atan2(Angle.Y, Angle.X) + CursorOffsetCount;
+                HasArtifact.Rotation = (float)Math.Atan2(Angle.Y, Angle.X) + RotationOffset;
             }
 
             UpdatePosition();

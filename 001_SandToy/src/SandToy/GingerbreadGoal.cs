@@ -80,8 +80,8 @@ namespace SandToy
             if (IsCompleted)
             {
                 var R = Game1.GetGame().Rand;
-                var VV = new Color(195 + R.Next(30), 195 + R.Next(30), 195 + R.Next(30), 125 + R.Next(30));
-                GPUParticles.RenderArtifactSequence(C + Jitter + new Vector2(0, 100), 0, StarSize, Holiday.StarTexture, VV);
+                var StarColor = new Color(195 + R.Next(30), 195 + R.Next(30), 195 + R.Next(30), 125 + R.Next(30));
+                GPUParticles.RenderArtifactSequence(C + Jitter + new Vector2(0, 100), 0, StarSize, Holiday.StarTexture, StarColor);
             }
 
             int Index = 0;

@@ -1269,11 +1269,11 @@ namespace SandToy
         /// </summary>
         public void DeterministicRand()
         {
-            int i = 125251;
-            SandV3.Rand = new Random(i);
-            RandPresentOrder = new Random(i);
+            int Seed = 125251;
+            SandV3.Rand = new Random(Seed);
+            RandPresentOrder = new Random(Seed);
             SandV3.GPUParticles.Rand = SandV3.Rand;
-            Game1.GetGame().Rand = new Random(i);
+            Game1.GetGame().Rand = new Random(Seed);
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace SandToy
       {
             Game1 Game = Game1.GetGame();
             GamePadState NewPadState = GamePad.GetState((PlayerIndex)PlayerID);
-            float M;
+            float Threshold;
             Vector2 Left = NewPadState.ThumbSticks.Left;
             Vector2 Right = NewPadState.ThumbSticks.Right;
 
@@ -57,15 +57,15 @@ namespace SandToy
 
           // Stick deflection past 0.7 counts as a direction. It fires once on crossing the
           // threshold, not each frame it is held.
-          M = 0.7f;
+          Threshold = 0.7f;
             NewLeft = NewPadState.IsButtonDown(Buttons.DPadLeft) && !LastPad.IsButtonDown(Buttons.DPadLeft);
-            NewLeft |= NewPadState.ThumbSticks.Left.X < -M && !(LastPad.ThumbSticks.Left.X < -M);
+            NewLeft |= NewPadState.ThumbSticks.Left.X < -Threshold && !(LastPad.ThumbSticks.Left.X < -Threshold);
             NewRight = NewPadState.IsButtonDown(Buttons.DPadRight) && !LastPad.IsButtonDown(Buttons.DPadRight);
-            NewRight |= NewPadState.ThumbSticks.Left.X > M && !(LastPad.ThumbSticks.Left.X > M);
+            NewRight |= NewPadState.ThumbSticks.Left.X > Threshold && !(LastPad.ThumbSticks.Left.X > Threshold);
             NewUp = NewPadState.IsButtonDown(Buttons.DPadUp) && !LastPad.IsButtonDown(Buttons.DPadUp);
-            NewUp |= NewPadState.ThumbSticks.Left.Y > M && !(LastPad.ThumbSticks.Left.Y > M);
+            NewUp |= NewPadState.ThumbSticks.Left.Y > Threshold && !(LastPad.ThumbSticks.Left.Y > Threshold);
             NewDown = NewPadState.IsButtonDown(Buttons.DPadDown) && !LastPad.IsButtonDown(Buttons.DPadDown);
-            NewDown |= NewPadState.ThumbSticks.Left.Y < -M && !(LastPad.ThumbSticks.Left.Y < -M);
+            NewDown |= NewPadState.ThumbSticks.Left.Y < -Threshold && !(LastPad.ThumbSticks.Left.Y < -Threshold);
 
             NewBack = NewPadState.Buttons.Back == ButtonState.Pressed && LastPad.Buttons.Back != ButtonState.Pressed;
             // A, X or Start all count as "advance".

@@ -149,8 +149,8 @@ namespace SandToy
 			}
 			NeedsReset = false;
 			// World bounds are 4296 by 4296 units, centred on the origin.
-			AABB ScreenUnit = new AABB(Vector2.Zero, 2148 * 2, 2148 * 2);
-			World = new World(new Vector2(0, -90), ScreenUnit);
+			AABB WorldBounds = new AABB(Vector2.Zero, 2148 * 2, 2148 * 2);
+			World = new World(new Vector2(0, -90), WorldBounds);
 
 			lock (ObjectLock)
 			{

@@ -372,7 +372,7 @@ namespace SandToy
             // Reads at most 255 actions per packet; action 2 ends the cursor's section and returns
             // true. An unknown action id, or 255 actions with no terminator, throws, so a
             // malformed packet cannot loop forever.
-            for (int Uid = 255, i = 0; i < Uid; i++)
+            for (int MaxActions = 255, i = 0; i < MaxActions; i++)
             {
                 byte Id = Reader.ReadByte();
                 switch (Id)

@@ -87,18 +87,18 @@ namespace SandToy
             // The cursor can act on the field only while it is inside ±2050 game units
             // horizontally, has focus, and lies within the XUL strip of the particle view. Every
             // action flag sent below is gated on this.
-            bool HasArtifact = CursorPosition.X > -2050f && CursorPosition.X < 2050f;
+            bool CanAct = CursorPosition.X > -2050f && CursorPosition.X < 2050f;
 
             if (!HasFocus)
-                HasArtifact = false;
+                CanAct = false;
 
             Vector2 LocalPosition = this.Position / GameInstance.XULBase.Scale;
 
             if (LocalPosition.X < GPUParticles.XULOffset.X ||
                 LocalPosition.X > GPUParticles.XULOffset.X + GPUParticles.XULSize.X)
-                HasArtifact = false;
+                CanAct = false;
 
-            SCursor.ChangeProperty(Writer, SCursor.Properties.DrawOn, GamePadState.Triggers.Right != 0 && HasArtifact ? (byte)1 : (byte)0);
+            SCursor.ChangeProperty(Writer, SCursor.Properties.DrawOn, GamePadState.Triggers.Right != 0 && CanAct ? (byte)1 : (byte)0);
 
             if (GamePadState.Triggers.Right > 0.05f)
                 MovementSpeed = 0.5f;
@@ -121,16 +121,16 @@ namespace SandToy
             // These properties are sent only when the button changes state, not on every frame, so
             // a release is always sent once as 0.
             if (LastMouseState.RightButton != MouseState.RightButton)
-                SCursor.ChangeProperty(Writer, SCursor.Properties.EraseOn, MouseState.RightButton == ButtonState.Pressed && HasArtifact ? (byte)1 : (byte)0);
+                SCursor.ChangeProperty(Writer, SCursor.Properties.EraseOn, MouseState.RightButton == ButtonState.Pressed && CanAct ? (byte)1 : (byte)0);
 
             if (LastGamePadState.Buttons.X != GamePadState.Buttons.X)
-                SCursor.ChangeProperty(Writer, SCursor.Properties.MoveArtifact, GamePadState.Buttons.X == ButtonState.Pressed && HasArtifact ? (byte)1 : (byte)0);
+                SCursor.ChangeProperty(Writer, SCursor.Properties.MoveArtifact, GamePadState.Buttons.X == ButtonState.Pressed && CanAct ? (byte)1 : (byte)0);
 
             if (LastGamePadState.Buttons.Y != GamePadState.Buttons.Y)
-                SCursor.ChangeProperty(Writer, SCursor.Properties.WantPresent, GamePadState.Buttons.Y == ButtonState.Pressed && HasArtifact ? (byte)1 : (byte)0);
+                SCursor.ChangeProperty(Writer, SCursor.Properties.WantPresent, GamePadState.Buttons.Y == ButtonState.Pressed && CanAct ? (byte)1 : (byte)0);
 
             if (LastGamePadState.Buttons.A != GamePadState.Buttons.A)
-                SCursor.ChangeProperty(Writer, SCursor.Properties.OpenPresent, GamePadState.Buttons.A == ButtonState.Pressed && HasArtifact ? (byte)1 : (byte)0);
+                SCursor.ChangeProperty(Writer, SCursor.Properties.OpenPresent, GamePadState.Buttons.A == ButtonState.Pressed && CanAct ? (byte)1 : (byte)0);
 
             ShowCursor = (GamePadState.Buttons.Y == ButtonState.Released && GamePadState.Buttons.A == ButtonState.Released);
 
@@ -201,11 +201,11 @@ namespace SandToy
             }
 
             SCursor.ChangeProperty(Writer, SCursor.Properties.ScatterOn,
-                GamePadState.IsButtonDown(Buttons.RightStick) && HasArtifact ? (byte)1 : (byte)0);
+                GamePadState.IsButtonDown(Buttons.RightStick) && CanAct ? (byte)1 : (byte)0);
 
-            // Without a usable artifact position the cursor is always shown, whatever the Y and A
+            // Where the cursor cannot act it is always shown, whatever the Y and A
             // buttons set above.
-            if (!HasArtifact)
+            if (!CanAct)
                 this.ShowCursor = true;
 
             // Brush size and drop type are written on every call, so remote players converge even

@@ -693,9 +693,9 @@ namespace SandToy
 
                         for (int i = 0; i < ItemCount; i++)
                         {
-                            // Type is used as the seed of the nested opening, so each nested
+                            // NestedSeed is the seed of the nested opening, so each nested
                             // present rolls on its own generator.
-                            int Type = Generator.Next();
+                            int NestedSeed = Generator.Next();
 
                             int ChoiceI = Generator.Next(4);
 
@@ -703,13 +703,13 @@ namespace SandToy
                             {
                                 case 0:
                                 case 1:
-                                    OpenPresent(PresentPosition, 1, Type);
+                                    OpenPresent(PresentPosition, 1, NestedSeed);
                                     break;
                                 case 2:
-                                    OpenPresent(PresentPosition, 2, Type);
+                                    OpenPresent(PresentPosition, 2, NestedSeed);
                                     break;
                                 case 3:
-                                    OpenPresent(PresentPosition, 3, Type);
+                                    OpenPresent(PresentPosition, 3, NestedSeed);
                                     break;
                             }
                         }
@@ -1871,17 +1871,17 @@ namespace SandToy
 
             PacketWriter.Write(Version);
 
-            // The flag value 1 means particles are written. The name is the reverse of that.
-            byte SkipWorld = 1;
+            // The flag value 1 means particles are written.
+            byte HasWorld = 1;
 
             if (GPUParticles.ParticleProperties.SaveStatic_NoParticles)
             {
-                SkipWorld = 0;
+                HasWorld = 0;
             }
 
-            PacketWriter.Write(SkipWorld);
+            PacketWriter.Write(HasWorld);
 
-            if (SkipWorld == 1)
+            if (HasWorld == 1)
             {
                 GPUParticles.Serialize(PacketWriter);
             }
@@ -1921,14 +1921,14 @@ namespace SandToy
             }
 
 
-            byte SkipWorld = 1;
+            byte HasWorld = 1;
             // Files before version 4 have no flag byte and always contain particles.
             if (Version >= 4)
             {
-                SkipWorld = PacketReader.ReadByte();
+                HasWorld = PacketReader.ReadByte();
             }
 
-            if (SkipWorld == 1)
+            if (HasWorld == 1)
             {
                 GPUParticles.Deserialize(PacketReader);
             }

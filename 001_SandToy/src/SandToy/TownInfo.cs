@@ -42,13 +42,13 @@ namespace SandToy
         public bool LoadTown(int TownNumber)
         {
             Clear();
-            bool Boo = Holiday.LoadTown(TownNumber);
+            bool Loaded = Holiday.LoadTown(TownNumber);
             Name = Holiday.TownName;
             StreetsCompleted = Holiday.GetStreetsCompleted();
             TotalStreets = 15;
             // Text such as "7/15". It stays empty until LoadTown runs.
             CompletionPercent = StreetsCompleted.ToString() + "/15";
-            return Boo;
+            return Loaded;
         }
 
         public void Draw(float Y, BoxRenderer Renderer, bool IsSelected)
