@@ -56,17 +56,17 @@ namespace BelleTro
             }
 
             // Am I viewing my own gallery? Show the tutorial if there's none there
-            var C = GingerbreadHolidayGame.GetGame();
-            var P = C.PlayerProfiles.MyProfile();
+            var GingerGame = GingerbreadHolidayGame.GetGame();
+            var Me = GingerGame.PlayerProfiles.MyProfile();
             // The tutorial shows only in the player's own gallery, when it holds no levels or
             // ForceTutorial is set. Visitors send the owner a notice instead.
-            if (P != PlayerProfile)
+            if (Me != PlayerProfile)
             {
-                C.GingerbreadSharing.SendNetworkMessage(P.GamerTag + " is viewing your gallery",PlayerProfile);
+                GingerGame.GingerbreadSharing.SendNetworkMessage(Me.GamerTag + " is viewing your gallery",PlayerProfile);
                 TutorialVisible = false;
             }
             else
-                TutorialVisible = (P.SharedLevels.Count() == 0) || ForceTutorial;
+                TutorialVisible = (Me.SharedLevels.Count() == 0) || ForceTutorial;
         }
         public int RefreshTimeout = 0;
         public float Rotation;
@@ -102,8 +102,7 @@ namespace BelleTro
         }
         public void UpdateSquare(SquareInfo SI)
         {
-            LevelInfo LI = SI.Object as LevelInfo;
-            UpdateSquare(SI,LI);
+            UpdateSquare(SI,SI.Object as LevelInfo);
         }
         /// <summary>
         /// The later checks override the earlier ones. A level that is downloaded shows no status
@@ -157,8 +156,7 @@ namespace BelleTro
         LevelInfo GetSelectedLevel()
         {
             int CursorPos = GetSelection();
-            LevelInfo LI = Info[CursorPos].Object as LevelInfo;
-            return LI;
+            return Info[CursorPos].Object as LevelInfo;
         }
 
         private bool TutorialVisible;
@@ -199,9 +197,9 @@ namespace BelleTro
             Rotation += 0.01f;
             // This is about 2π. Wrapping keeps Rotation small, so the cosine pulse and the
             // peppermint spin keep their precision.
-            float C = 6.28318f;
-            if (Rotation > C)
-                Rotation = Rotation - C;
+            float TwoPI = 6.28318f;
+            if (Rotation > TwoPI)
+                Rotation = Rotation - TwoPI;
 
             FrameNumber++;
 
@@ -405,7 +403,6 @@ namespace BelleTro
             {
                 if (Info[CursorPos].Object != null)
                 {
-                    Operation Danger = null;
                     var LL = GetSelectedLevel();
                     var GingerGame = GingerbreadHolidayGame.GetGame();
                     if (LL != null)
@@ -413,7 +410,7 @@ namespace BelleTro
                         // Removal from SharedLevels happens only for local or disconnected owners,
                         // or for levels whose download failed. Otherwise the entry stays, because
                         // the connected owner still lists it.
-                        Util.AreYouSure("Trash gingerbread", "Throw out your gingerbread? Are you sure?", Danger = new Operation(() =>
+                        Util.AreYouSure("Trash gingerbread", "Throw out your gingerbread? Are you sure?", new Operation(() =>
                         {
                             try
                             {
@@ -465,9 +462,9 @@ namespace BelleTro
         /// </summary>
         Rectangle ImageRect(int X,int Y,float Size)
         {
-            float M = Pos(Size,Size).X;
+            float PixelSize = Pos(Size,Size).X;
             var Point = GetMapPosition(X,Y);
-            return new Rectangle((int)Point.X,(int)Point.Y,(int)M,(int)M);
+            return new Rectangle((int)Point.X,(int)Point.Y,(int)PixelSize,(int)PixelSize);
         }
 
         public void DrawViewport(XUL.BoxRenderer Renderer)
@@ -478,24 +475,24 @@ namespace BelleTro
             int CurCursor = GetSelection();
             Vector2 CaptionOffset = Pos(new Vector2(0,6));
             Vector2 TextOffset = Pos(new Vector2(2,1));
-            // Y runs 0 to 4 and X runs 0 to 2, which matches the Y + X * 5 index used for Small.
+            // X runs 0 to 4 and Y runs 0 to 2, which matches the X + Y * 5 index used for Small.
             // The empty catch skips a cell that fails to draw, so the rest of the grid is still
             // drawn.
-            for (int Y = 0; Y < 5; Y++)
+            for (int X = 0; X < 5; X++)
             {
-                for (int X = 0; X < 3; X++)
+                for (int Y = 0; Y < 3; Y++)
                 {
                     try
                     {
-                        int I = GetSelection(Y,X);
+                        int I = GetSelection(X,Y);
                         var SI = Info[I];
 
                         Color Color = Color.White;
                         if (I == CurCursor)
                         {
                             // The selected cell pulses in brightness between 0.75 and 0.95.
-                            float Farb = 0.85f + (float)Math.Cos(Rotation * 10) * 0.1f;
-                            Color = new Color(Farb,Farb,Farb);
+                            float Brightness = 0.85f + (float)Math.Cos(Rotation * 10) * 0.1f;
+                            Color = new Color(Brightness,Brightness,Brightness);
                         }
                         int Jitter = SI.JitterFrame - FrameNumber;
                         Vector2 JitterOffset = Vector2.Zero;
@@ -505,42 +502,41 @@ namespace BelleTro
                             // 20 the amplitude is 8 pixels, and at Jitter 1 it is 0.4 pixels.
                             JitterOffset = new Vector2((float)Math.Sin(Jitter / 3f) * (Jitter * 0.4f),0);
                         }
-                        Texture2D Small = Info[Y + X * 5].Texture;
+                        Texture2D Small = Info[X + Y * 5].Texture;
                         if (Small != null)
                         {
-                            Vector2 T;
-                            Rectangle RX = ImageRect(Y,X,15.5f);
+                            Vector2 PosOffset;
+                            Rectangle RX = ImageRect(X,Y,15.5f);
                             RX.X = RX.X + (int)JitterOffset.X;
-                            T = Pos(-0.3f,0.4f);
-                            RX.X = RX.X + (int)T.X;
-                            RX.Y = RX.Y + (int)T.Y;
+                            PosOffset = Pos(-0.3f,0.4f);
+                            RX.X = RX.X + (int)PosOffset.X;
+                            RX.Y = RX.Y + (int)PosOffset.Y;
                             Renderer.SpriteBatch.Draw(Small,RX,null,Color.White,0,Vector2.Zero,SpriteEffects.None,0);
                         }
                         {
-                            Vector2 T;
-                            Rectangle R = ImageRect(Y,X,19);
+                            Vector2 PosOffset;
+                            Rectangle R = ImageRect(X,Y,19);
                             R.X = R.X + (int)JitterOffset.X;
-                            T = Pos(-2.25f,-1.5f);
-                            R.X = R.X + (int)T.X;
-                            R.Y = R.Y + (int)T.Y;
-                            Texture2D Miff = GingerOverlay;
+                            PosOffset = Pos(-2.25f,-1.5f);
+                            R.X = R.X + (int)PosOffset.X;
+                            R.Y = R.Y + (int)PosOffset.Y;
+                            Texture2D SquareTexture = GingerOverlay;
                             if (Small==null)
-                                Miff = GingerbreadSquare;
-                            Renderer.SpriteBatch.Draw(Miff,R,null,Color,0,Vector2.Zero,SpriteEffects.None,0);
+                                SquareTexture = GingerbreadSquare;
+                            Renderer.SpriteBatch.Draw(SquareTexture,R,null,Color,0,Vector2.Zero,SpriteEffects.None,0);
                         }
-                        Vector2 Position = GetMapPosition(Y,X) + TextOffset;
-                        Vector2 A = Position;
+                        Vector2 Position = GetMapPosition(X,Y) + TextOffset;
                         float Scale = PosX(0.07f);
                         if (SI.Text1 != null)
-                            Renderer.SpriteBatch.DrawString(Renderer.Font,SI.Text1,A+JitterOffset,Color.White,0,Vector2.Zero,Scale,SpriteEffects.None,0);
+                            Renderer.SpriteBatch.DrawString(Renderer.Font,SI.Text1,Position+JitterOffset,Color.White,0,Vector2.Zero,Scale,SpriteEffects.None,0);
                         if (SI.Text2 != null)
-                            Renderer.SpriteBatch.DrawString(Renderer.Font,SI.Text2,A+JitterOffset + CaptionOffset,Color.White,0,Vector2.Zero,Scale,SpriteEffects.None,0);
+                            Renderer.SpriteBatch.DrawString(Renderer.Font,SI.Text2,Position+JitterOffset + CaptionOffset,Color.White,0,Vector2.Zero,Scale,SpriteEffects.None,0);
                         // Drawing the text in black with an offset of (-1,1), then in white, gives
                         // the status text a drop shadow.
                         if (SI.Text3 != null)
-                            Renderer.SpriteBatch.DrawString(Renderer.Font,SI.Text3,A+JitterOffset + CaptionOffset*2 + new Vector2(-1,1),Color.Black,0,Vector2.Zero,Scale,SpriteEffects.None,0);
+                            Renderer.SpriteBatch.DrawString(Renderer.Font,SI.Text3,Position+JitterOffset + CaptionOffset*2 + new Vector2(-1,1),Color.Black,0,Vector2.Zero,Scale,SpriteEffects.None,0);
                         if (SI.Text3 != null)
-                            Renderer.SpriteBatch.DrawString(Renderer.Font,SI.Text3,A+JitterOffset + CaptionOffset*2,Color.White,0,Vector2.Zero,Scale,SpriteEffects.None,0);
+                            Renderer.SpriteBatch.DrawString(Renderer.Font,SI.Text3,Position+JitterOffset + CaptionOffset*2,Color.White,0,Vector2.Zero,Scale,SpriteEffects.None,0);
                     }
                     catch (Exception)
                     {

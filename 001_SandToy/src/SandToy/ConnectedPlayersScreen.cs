@@ -228,25 +228,25 @@ namespace SandToy
             // Gamer pictures are only fetched while no asynchronous storage task is pending.
             if (((XULGame)Game).AsynchronousStorage.TaskCount() == 0)
             {
-                foreach (SquareInfo i in Info)
+                foreach (SquareInfo Square in Info)
                 {
-                    if (i.Texture != null)
+                    if (Square.Texture != null)
                     {
                         // A square still showing the placeholder texture asks its profile again,
                         // picking up the picture once it has loaded.
-                        if (i.Texture == AsynchronousContent.UnloadedTexture)
+                        if (Square.Texture == AsynchronousContent.UnloadedTexture)
                         {
-                            PlayerProfile Profile = i.Object as PlayerProfile;
+                            PlayerProfile Profile = Square.Object as PlayerProfile;
 
                             if (Profile != null)
                             {
-                                i.Texture = Profile.GetGamerPic();
+                                Square.Texture = Profile.GetGamerPic();
                             }
                         }
                     }
                     else
                     {
-                        PlayerProfile Profile = i.Object as PlayerProfile;
+                        PlayerProfile Profile = Square.Object as PlayerProfile;
 
                         if (Profile != null)
                         {
@@ -254,9 +254,9 @@ namespace SandToy
                             // as soon as one square gets a texture, which spreads the requests
                             // over several frames.
                             Profile.QueryGamerPic();
-                            i.Texture = Profile.GetGamerPic();
+                            Square.Texture = Profile.GetGamerPic();
 
-                            if (i.Texture != null)
+                            if (Square.Texture != null)
                             {
                                 break;
                             }
@@ -484,9 +484,7 @@ namespace SandToy
 
             Vector2 V = GetMapPosition(X, Y);
 
-            Rectangle R = new Rectangle((int)V.X, (int)V.Y, (int)PixelSize, (int)PixelSize);
-
-            return R;
+            return new Rectangle((int)V.X, (int)V.Y, (int)PixelSize, (int)PixelSize);
         }
 
         public void DrawViewport(BoxRenderer Renderer)

@@ -112,8 +112,8 @@ namespace SandToy
             {
                 // The body position is scaled back to world units and offset, and the artifact is
                 // placed so its foot rests on top.
-                float num2 = BP.GetPosition().Y * XULArtifactWidget.BodyScale + 31.99f;
-                Artifact.Position.Y = (num2 - TerrainFootOffset.Y);
+                float TerrainTop = BP.GetPosition().Y * XULArtifactWidget.BodyScale + 31.99f;
+                Artifact.Position.Y = (TerrainTop - TerrainFootOffset.Y);
                 return true;
             }
             return false;

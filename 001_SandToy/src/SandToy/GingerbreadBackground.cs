@@ -78,15 +78,15 @@ namespace SandToy
         GPUParticles.RenderArtifactSequence(GPUParticles.Scroll * 0.2f + new Vector2(0f, 200f) + new Vector2(0, -958f + overworldhFix), 0f, realSize * new Vector2(1, 0.19f), MidgroundImage);
 
 
-        var grier = ForegroundImage;
+        var foregroundToUse = ForegroundImage;
         // Street 9 uses the river foreground.
         if (gametown.Town.CurrentStreet == 9)
         {
-            grier = ForegroundRiverImage;
+            foregroundToUse = ForegroundRiverImage;
         }
 
         // Foreground and density shadow are anchored in world space, not scrolled.
-        GPUParticles.RenderArtifactSequence(new Vector2(0, -0.69643f) * 2048, 0f, realSize * new Vector2(1, 0.30357f), grier);
+        GPUParticles.RenderArtifactSequence(new Vector2(0, -0.69643f) * 2048, 0f, realSize * new Vector2(1, 0.30357f), foregroundToUse);
 
         // The negative Y size flips the shadow vertically.
         GPUParticles.RenderDensityShadow(new Vector2(0, -0.69643f) * 2048 + new Vector2(0, 700), 0f, false, realSize * new Vector2(1, -0.30357f), (Texture2D)GPUParticles.DensityGrid, new Color(0, 3, 10, 80));

@@ -221,9 +221,9 @@ namespace SandToy
                 }
             }
 
-            // Object must be a GingerAgent here; anything else set elsewhere would make b null.
-            var b = Artifact.Object as GingerAgent;
-            b.Update();
+            // Object must be a GingerAgent here; anything else set elsewhere would make agent null.
+            var agent = Artifact.Object as GingerAgent;
+            agent.Update();
         }
 
         protected override void LoadContent()

@@ -148,8 +148,7 @@ namespace SandToy {
         }
 
         public void OnChangeProfile() {
-            GingerbreadHolidayGame Game = GingerbreadHolidayGame.GetGame();
-            Game.PlayerProfiles.SendProfile(null);
+            GingerbreadHolidayGame.GetGame().PlayerProfiles.SendProfile(null);
         }
 
         public Texture2D GetGamerPic() {
