@@ -37,8 +37,7 @@ namespace XUL
 			ButtonState l = LeftButton;
 			ButtonState m = MiddleButton;
 			ButtonState r = RightButton;
-			MouseState a = new MouseState((int)Position.X, (int)Position.Y, ms.ScrollWheelValue, l, m, r, ms.XButton1, ms.XButton2);
-			return a;
+			return new MouseState((int)Position.X, (int)Position.Y, ms.ScrollWheelValue, l, m, r, ms.XButton1, ms.XButton2);
 		}
 	
         //Ideally this would be set from options

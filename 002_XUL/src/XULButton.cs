@@ -117,14 +117,14 @@ namespace XUL
 			p.X += 1 + (Size.X * 0.05F);
 			p.Y += 1 + (Size.Y * 0.05F);
 			
-			float ah = Base.Renderer.FontHeight;
+			float FontHeight = Base.Renderer.FontHeight;
 			
 			// Black copy first, then white one pixel up and left, giving a drop shadow; scale fits
 			// the font height to the rectangle.
-			Renderer.SpriteBatch.DrawString(Renderer.Font, Label, p, Color.Black, 0, Vector2.Zero, ((float)Renderer.Rectangle.Height) / ah, Microsoft.Xna.Framework.Graphics.SpriteEffects.None, 0);
+			Renderer.SpriteBatch.DrawString(Renderer.Font, Label, p, Color.Black, 0, Vector2.Zero, ((float)Renderer.Rectangle.Height) / FontHeight, Microsoft.Xna.Framework.Graphics.SpriteEffects.None, 0);
 			p.X -= 1;
 			p.Y -= 1;
-			Renderer.SpriteBatch.DrawString(Renderer.Font, Label, p, Color.White, 0, Vector2.Zero, ((float)Renderer.Rectangle.Height) / ah, Microsoft.Xna.Framework.Graphics.SpriteEffects.None, 0);
+			Renderer.SpriteBatch.DrawString(Renderer.Font, Label, p, Color.White, 0, Vector2.Zero, ((float)Renderer.Rectangle.Height) / FontHeight, Microsoft.Xna.Framework.Graphics.SpriteEffects.None, 0);
 			DrawChildren(Renderer);
 		}
 	}

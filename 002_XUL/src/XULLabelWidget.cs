@@ -74,13 +74,13 @@ namespace XUL
 			    float FontHeight = Base.Renderer.FontHeight;
 			    p.X = Renderer.Rectangle.X;
 			    p.Y = Renderer.Rectangle.Y;
-				// r scales the font so its height fills the rectangle; centering uses the scaled
+				// Scale scales the font so its height fills the rectangle; centering uses the scaled
 				// width.
-				float r = ((float)Renderer.Rectangle.Height) / FontHeight;
+				float Scale = ((float)Renderer.Rectangle.Height) / FontHeight;
 				if (CenterX)
 				{
 					Vector2 Size = Renderer.Font.MeasureString(Label);
-					p.X = Renderer.Rectangle.X + Renderer.Rectangle.Width / 2 - (Size.X * 0.5F * r);
+					p.X = Renderer.Rectangle.X + Renderer.Rectangle.Width / 2 - (Size.X * 0.5F * Scale);
 				}
 					
 				Renderer.SpriteBatch.DrawString(Renderer.Font, Label, p, Color.Black, 0, Vector2.Zero, ((float)Renderer.Rectangle.Height) / FontHeight, Microsoft.Xna.Framework.Graphics.SpriteEffects.None, 0);
